@@ -1,0 +1,8 @@
+namespace SevenZip.CommandLineParser
+{
+  internal class CommandSubCharsSet
+  {
+    public string Chars = "";
+    public bool EmptyAllowed;
+  }
+}
