@@ -49,7 +49,7 @@ namespace ZalvoTro.CommandLineTool
         {
             // Renaming needs a fully OK connection, which is stricter than the CanSendCommand
             // check that registration uses.
-            if (Manager.Status != ClientStatus.OK)
+            if (Manager.Status != ClientStatus.Success)
             {
                 await ShowStatus(false);
                 return;
@@ -118,17 +118,17 @@ namespace ZalvoTro.CommandLineTool
             }
             // These three states return early without the server name, mode warnings or
             // ExceptionMessage, since none of them has a working session.
-            if (Manager.Status == ClientStatus.ServiceNotRunning)
+            if (Manager.Status == ClientStatus.ErrorServiceNotRunning)
             {
                 Err("ZalvoTro Service is not running. Type \"zalvotro /start\" to start it.");
                 return false;
             }
-            if (Manager.Status == ClientStatus.Wrong)
+            if (Manager.Status == ClientStatus.ErrorWrongKey)
             {
                 Err("Server declined authentication. A new registration is required.");
                 return false;
             }
-            if (Manager.Status == ClientStatus.NeedLogin)
+            if (Manager.Status == ClientStatus.ErrorNoKey)
             {
                 Err("Server is not registered.");
                 return false;
@@ -157,30 +157,30 @@ namespace ZalvoTro.CommandLineTool
             Console.WriteLine();
             switch (Manager.Status)
             {
-                case ClientStatus.OK:
+                case ClientStatus.Success:
                     return true;
-                case ClientStatus.Connecting:
+                case ClientStatus.PendingServiceConnecting:
                     ImpMsg("Connecting...");
                     break;
-                case ClientStatus.Communicating:
+                case ClientStatus.PendingServerConnecting:
                     ImpMsg("Connecting to the Server...");
                     break;
-                case ClientStatus.NA:
+                case ClientStatus.PendingUnkown:
                     ImpMsg("Service status is unknown.");
                     break;
-                case ClientStatus.NotInstalled:
+                case ClientStatus.ErrorServiceNotInstalled:
                     Err("Service is not installed.");
                     break;
-                case ClientStatus.ServiceFailed:
+                case ClientStatus.ErrorServiceConnectionFailed:
                     Err("Service connection failed.");
                     break;
-                case ClientStatus.ConnectionFailed:
+                case ClientStatus.ErrorServerConnectionFailed:
                     Err("Server connection failed.");
                     break;
-                case ClientStatus.AccessDenied:
+                case ClientStatus.ErrorAccessDenied:
                     Err("Access denied.");
                     break;
-                case ClientStatus.PaymentExpired:
+                case ClientStatus.ErrorPaymentDue:
                     Err("A service payment is due. Please pay on ZalvoTro.com portal.");
                     break;
                 default:
@@ -355,7 +355,7 @@ namespace ZalvoTro.CommandLineTool
                         await Manager.StopService();
                         ImpMsg("Operation completed");
                     }
-                    else if (Manager.Status == ClientStatus.ServiceNotRunning)
+                    else if (Manager.Status == ClientStatus.ErrorServiceNotRunning)
                     {
                         Err("The service is already stopped.");
                     }

@@ -57,6 +57,7 @@ namespace ZalvoTro.MonitorApp
 			this.DownloadingLabel = new System.Windows.Forms.ToolStripStatusLabel();
 			this.DownloadingProgressBar = new System.Windows.Forms.ToolStripProgressBar();
 			this.VerboseModeLabel = new System.Windows.Forms.ToolStripStatusLabel();
+			this.WidthPanel = new System.Windows.Forms.Panel();
 			this.filterGroupBox.SuspendLayout();
 			this.filterErrorPanel.SuspendLayout();
 			((System.ComponentModel.ISupportInitialize)(this.FilterLoadingImage)).BeginInit();
@@ -321,6 +322,13 @@ namespace ZalvoTro.MonitorApp
 			this.VerboseModeLabel.Text = "Verbose mode";
 			this.VerboseModeLabel.TextAlign = System.Drawing.ContentAlignment.MiddleRight;
 			// 
+			// WidthPanel
+			// 
+			// Holds the form's width where autosizing ignores docked controls.
+			this.WidthPanel.Location = new System.Drawing.Point(0, 0);
+			this.WidthPanel.Name = "WidthPanel";
+			this.WidthPanel.Size = new System.Drawing.Size(324, 0);
+			// 
 			// RenveLorMainForm
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
@@ -333,6 +341,7 @@ namespace ZalvoTro.MonitorApp
 			this.Controls.Add(this.MainLayoutPanel);
 			this.Controls.Add(this.UpdatePanel);
 			this.Controls.Add(this.menuStrip1);
+			this.Controls.Add(this.WidthPanel);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.MainMenuStrip = this.menuStrip1;
@@ -389,5 +398,6 @@ namespace ZalvoTro.MonitorApp
 		private System.Windows.Forms.Label MainErrorLabel;
 		private System.Windows.Forms.Button StartButton;
 		private System.Windows.Forms.PictureBox mainWaitImage;
+		private System.Windows.Forms.Panel WidthPanel;
 	}
 }

@@ -155,7 +155,7 @@ namespace ZalvoTro.MonitorApp
 		{
 			if (keyInputForm == null)
 			{
-				keyInputForm = new KeyInputForm(manager.Status == ClientStatus.InvalidKey);
+				keyInputForm = new KeyInputForm(manager.Status == ClientStatus.ErrorWrongKey);
 				keyInputForm.FormClosed += (s, e) => keyInputForm = null;
 				keyInputForm.KeySubmitted += (s, e) =>
 				{
@@ -238,25 +238,25 @@ namespace ZalvoTro.MonitorApp
 		{
 			switch (status)
 			{
-				case ClientStatus.None:
+				case ClientStatus.Success:
 					return null;
-				case ClientStatus.Connecting:
+				case ClientStatus.PendingServiceConnecting:
 					return "Connecting...";
-				case ClientStatus.GetStatus:
+				case ClientStatus.PendingServerConnecting:
 					return "Connecting to the Server...";
-				case ClientStatus.Unknown:
+				case ClientStatus.PendingUnkown:
 					return "Service status is unknown";
-				case ClientStatus.ServiceIsNotInstalled:
+				case ClientStatus.ErrorServiceNotInstalled:
 					return "The Service is not installed";
-				case ClientStatus.ServiceIsNotRunning:
+				case ClientStatus.ErrorServiceNotRunning:
 					return "The Service is not running";
-				case ClientStatus.LocalConnectionFailed:
+				case ClientStatus.ErrorServiceConnectionFailed:
 					return "Service connection failed";
-				case ClientStatus.RemoteConnectionFailed:
+				case ClientStatus.ErrorServerConnectionFailed:
 					return "Server connection failed";
-				case ClientStatus.AccessDenied:
+				case ClientStatus.ErrorAccessDenied:
 					return "Access denied";
-				case ClientStatus.ServicePaymentDue:
+				case ClientStatus.ErrorPaymentDue:
 					return "The service payment due. Please pay on ZalvoTro.example portal.";
 				default:
 					return "Unknown status";
@@ -306,7 +306,7 @@ namespace ZalvoTro.MonitorApp
 				? $@"RenveLor"
 				: $@"RenveLor ({manager.ServerName})";
 
-			if (manager.Status != ClientStatus.None)
+			if (manager.Status != ClientStatus.Success)
 			{
 				// Any status other than None replaces the main layout. The wait wheel shows only
 				// when the status is not an error, and Start shows only when the service can be

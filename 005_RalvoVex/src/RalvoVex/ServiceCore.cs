@@ -34,19 +34,19 @@ namespace RalvoVex
             {
                 if (value == _status) { return; }
 
-                if (value == ServiceStatus.Lost || value == ServiceStatus.Expired)
+                if (value == ServiceStatus.NoServerConnection || value == ServiceStatus.NotPaid)
                 {
-                    if (_status == ServiceStatus.Filtering) { StartDisconnectTimer(); }
+                    if (_status == ServiceStatus.Connected) { StartDisconnectTimer(); }
                 }
-                else if (value != ServiceStatus.Filtering)
+                else if (value != ServiceStatus.Connected)
                 {
                     StopFiltering(value.ToString());
                     StopDisconnectTimer(string.Format("service status: {0}", value));
                 }
                 
-                if (value == ServiceStatus.Filtering) { StartFiltering(); StopDisconnectTimer("connection restored"); }
+                if (value == ServiceStatus.Connected) { StartFiltering(); StopDisconnectTimer("connection restored"); }
 
-                if (value == ServiceStatus.NotConnected || value == ServiceStatus.Error)
+                if (value == ServiceStatus.NoKey || value == ServiceStatus.WrongKey)
                     FileManager.DeleteFiles();
 
                 _status = value;
@@ -124,11 +124,11 @@ namespace RalvoVex
 
         public void RenameServer(string newName)
         {
-            if (socketClient == null || Current.Status != ServiceStatus.Filtering || ServerName == newName) { return; }
+            if (socketClient == null || Current.Status != ServiceStatus.Connected || ServerName == newName) { return; }
             ServerName = newName;
             socketClient.RenameServer(newName);
         }
-        private const string ZALVOTRO_CA_THUMBPRINT = "580B84BCB292C521B9E34B2C1CC9A70E62D6046E";
+        private const string ZALVOTRO_CA_THUMBPRINT = "5C2B2EA373D33C35F8313ADD0BBD791F8F5A160C";
         #region Service Control
         public static readonly string Version = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "Unknown";
         public static readonly string VersionFull = Version + " " + "Windows";
@@ -149,7 +149,7 @@ namespace RalvoVex
             }
 
             var key = RegistryManager.DeviceKey;
-            if (!DeviceKeyManager.ValidateDeviceKey(key)) { Status = ServiceStatus.NotConnected; return; }
+            if (!DeviceKeyManager.ValidateDeviceKey(key)) { Status = ServiceStatus.NoKey; return; }
 
             socketClient?.Stop(reason);
             socketClient = new SocketClient(key) { DeviceName = deviceName, RegistrationKey = registrationKey };

@@ -1,0 +1,35 @@
+using System.IO;
+using Xunit;
+
+namespace ZalvoTro.Tests
+{
+    public class CliTests
+    {
+        [Fact]
+        public void StatusWithoutServiceSaysNotInstalled()
+        {
+            using (var install = new Install())
+                Assert.Contains("Service is not installed.", install.Cli());
+        }
+
+        [Fact]
+        public void StatusOfStoppedServiceSaysNotRunning()
+        {
+            using (var install = new Install())
+            {
+                install.RegisterService();
+                Assert.Contains("ZalvoTro Service is not running", install.Cli());
+            }
+        }
+
+        [Fact]
+        public void UsageAndUnknownCommand()
+        {
+            using (var install = new Install())
+            {
+                Assert.Contains("Usage: ZalvoTro [Options] [Command]", install.Cli("/?"));
+                Assert.Contains("Unknown command.", install.Cli("/nothing"));
+            }
+        }
+    }
+}

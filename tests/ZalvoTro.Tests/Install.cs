@@ -1,0 +1,121 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZalvoTro.Tests
+{
+    /// <summary>
+    /// A fresh copy of the built programs in a folder of its own, with its own Service Control
+    /// Manager stand-in folder, registry and event log, so tests see neither each other nor the
+    /// machine's settings.
+    /// </summary>
+    public sealed class Install : IDisposable
+    {
+        public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", ".."));
+        public static readonly string Example = Path.Combine(Repo, "stubs", "PortalHost", "example");
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "zalvotro-test-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        public string Dir => Path.Combine(Root, "app");
+        public string Scm => Path.Combine(Root, "scm");
+        public string Registry => Path.Combine(Root, "registry");
+        public string EventLog => Path.Combine(Root, "eventlog");
+
+        public Install()
+        {
+            Directory.CreateDirectory(Dir);
+            Directory.CreateDirectory(Scm);
+            foreach (var file in Directory.GetFiles(Path.Combine(Repo, "bin")).Where(x => !x.EndsWith(".pdb")))
+                File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
+        }
+
+        public void RegisterService() => File.WriteAllText(Path.Combine(Scm, "ZalvoTro.service"), Path.Combine(Dir, "RalvoVex.exe"));
+
+        public void RegisterDriver() => File.WriteAllText(Path.Combine(Scm, "ZalvoTroDriver.device"), "Stopped");
+
+        /// <summary>
+        /// IIS's applicationHost.config where IIS's stand-in and the controller look for it.
+        /// </summary>
+        public void SetIisSites(string sites, string pools)
+        {
+            var folder = Path.Combine(Dir, @"inetsrv\config\");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "applicationHost.config"), "<configuration><system.applicationHost><applicationPools>"
+                + pools + "</applicationPools><sites>" + sites + "</sites></system.applicationHost></configuration>");
+        }
+
+        /// <summary>
+        /// The installer's settings under HKLM\SOFTWARE\ZalvoTro, in Mono's registry files.
+        /// </summary>
+        public void SetRegistry(string values)
+        {
+            var key = Path.Combine(Registry, "LocalMachine", "software", "zalvotro");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values>" + values + "</values>");
+        }
+
+        public string Run(string exe, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", exe + " " + string.Join(" ", args))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = Dir,
+            };
+            info.EnvironmentVariables["ZALVOTRO_SCM"] = Scm;
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
+            info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + EventLog;
+            using (var process = Process.Start(info))
+            {
+                // Mono may hold a finished program for up to a minute at exit, while a parked
+                // thread pool worker times out; the CLI is done once it has printed its last line.
+                var output = new StringBuilder();
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null)
+                {
+                    output.AppendLine(line);
+                    if (line == "To see the list of commands run: ZalvoTro /?")
+                        break;
+                }
+                if (!process.WaitForExit(2000))
+                    process.Kill();
+                return output.ToString();
+            }
+        }
+
+        public string Cli(params string[] args) => Run(Path.Combine(Dir, "ZalvoTro.exe"), args);
+
+        /// <summary>
+        /// Runs the CLI until its output holds the text, for at most the given seconds.
+        /// </summary>
+        public string CliUntil(string text, int seconds, params string[] args)
+        {
+            var output = "";
+            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end && !output.Contains(text); Thread.Sleep(500))
+                output = Cli(args);
+            return output;
+        }
+
+        public string ReadEventLog() => !Directory.Exists(EventLog) ? ""
+            : string.Join("\n", Directory.GetFiles(EventLog, "*.log", SearchOption.AllDirectories)
+                .OrderBy(x => File.GetLastWriteTime(x)).Select(File.ReadAllText));
+
+        public void Dispose()
+        {
+            // A service still running is ended the way the stand-in stops it.
+            var lockFile = Path.Combine(Scm, "ZalvoTro.lock");
+            if (File.Exists(lockFile))
+            {
+                Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+                for (var i = 0; i < 50 && File.Exists(lockFile); i++)
+                    Thread.Sleep(200);
+            }
+            if (Environment.GetEnvironmentVariable("ZT_KEEP") == null) Directory.Delete(Root, true); else Console.WriteLine("KEPT " + Root);
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using RalvoVex.WebPortalConnect;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Xunit;
+using ZalvoTro.Lib;
+
+namespace ZalvoTro.Tests
+{
+    public class PortalRulesTests
+    {
+        [Fact]
+        public void DownloadsAreSavedUnderTheirNamesAndABrokenHeaderIsRetried()
+        {
+            var data = Path.Combine(ServiceRulesTests.Folder, "portal-data");
+            Directory.CreateDirectory(data);
+            foreach (var file in Directory.GetFiles(Path.Combine(Install.Example, "data")))
+                File.Copy(file, Path.Combine(data, Path.GetFileName(file)), true);
+            File.WriteAllText(Path.Combine(data, "Multiset9.bin"), "not a multiset file");
+
+            using (var portal = new PortalStandIn.PortalServer(0, Path.Combine(Install.Example, "config.json"), data, data))
+            using (var downloads = new DownloadManager("device-key"))
+            {
+                portal.Start();
+                RalvoVex.RalvoVex.ServerHost = "127.0.0.1:" + portal.Port;
+                var done = new ManualResetEventSlim();
+                downloads.OnAllDownloaded += done.Set;
+
+                downloads.Download(DownloadManager.FileType.Multiset, 1, 1); // lzma
+                downloads.Download(DownloadManager.FileType.StaticResponse, 4, 1); // gzip
+                downloads.Download(DownloadManager.FileType.Multiset, 9, 1);
+                Thread.Sleep(3000);
+                Assert.True(downloads.IsDownloading);
+                Assert.False(File.Exists(ServiceRulesTests.WorkFile("ipbl9.bin")));
+
+                File.Copy(Path.Combine(data, "Multiset2.bin"), Path.Combine(data, "Multiset9.bin"), true);
+                Assert.True(done.Wait(10000));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(data, "Multiset1.bin")), File.ReadAllBytes(ServiceRulesTests.WorkFile("ipbl1.bin")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(data, "StaticResponse4.bin")), File.ReadAllBytes(ServiceRulesTests.WorkFile("ipbr4.bin")));
+                Assert.True(File.Exists(ServiceRulesTests.WorkFile("ipbl9.bin")));
+            }
+        }
+
+        /// <summary>
+        /// A copy of a program whose product version is 1.0.0.9, newer than the build's 1.0.0.0.
+        /// </summary>
+        public static void CopyAsNewerVersion(string from, string to)
+        {
+            var bytes = File.ReadAllBytes(from);
+            var old = Encoding.Unicode.GetBytes("1.0.0.0");
+            var newer = Encoding.Unicode.GetBytes("1.0.0.9");
+            for (int i = 0; i + old.Length <= bytes.Length; i++)
+            {
+                int j = 0;
+                while (j < old.Length && bytes[i + j] == old[j])
+                    j++;
+                if (j == old.Length)
+                    newer.CopyTo(bytes, i);
+            }
+            File.WriteAllBytes(to, bytes);
+        }
+
+        private static void RefreshUntil(System.Func<ServiceConnectManager, bool> condition, int seconds)
+        {
+            var manager = ServiceConnectManager.Current;
+            for (int i = 0; i < seconds * 2; i++)
+            {
+                manager.Refresh().Wait();
+                if (condition(manager))
+                    return;
+                Thread.Sleep(500);
+            }
+        }
+
+        [Fact]
+        public void UpdateCountdownUpdateNowAndTheUpdatersResultReadBack()
+        {
+            using (var install = new Install())
+            using (var portal = PortalTests.StartPortal(install))
+            {
+                var app = Path.Combine(install.Root, "portal-app");
+                CopyAsNewerVersion(Path.Combine(install.Dir, "ZalvoTro.exe"), Path.Combine(app, "ZalvoTro.exe"));
+                CopyAsNewerVersion(Path.Combine(install.Dir, "RalvoVex.exe"), Path.Combine(app, "RalvoVex.exe"));
+                install.SetRegistry("<value name=\"ServerHost\" type=\"string\">127.0.0.1:" + portal.Port + "</value>");
+                install.RegisterService();
+                System.Environment.SetEnvironmentVariable("ZALVOTRO_SCM", install.Scm);
+                var manager = ServiceConnectManager.Current;
+                install.Cli("/start");
+
+                // The CLI is replaced at once; the service's file waits for the restart.
+                RefreshUntil(m => m.UpdateRestartTime > 0, 20);
+                Assert.InRange(manager.UpdateRestartTime, 1, 300);
+                Assert.Equal(File.ReadAllBytes(Path.Combine(app, "ZalvoTro.exe")), File.ReadAllBytes(Path.Combine(install.Dir, "ZalvoTro.exe")));
+                Assert.True(File.Exists(Path.Combine(install.Dir, "update", "RalvoVex.exe")));
+
+                manager.UpdateNow().Wait();
+                var log = Path.Combine(install.Dir, "ZalvoTroUpdateLog.txt");
+                for (int i = 0; i < 60 && !(File.Exists(log) && File.ReadAllText(log).Contains("END")); i++)
+                    Thread.Sleep(1000);
+                Assert.Matches("END [0-9]+ 0", File.ReadAllText(log));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(app, "RalvoVex.exe")), File.ReadAllBytes(Path.Combine(install.Dir, "RalvoVex.exe")));
+                Assert.Contains("Server is not registered.", install.CliUntil("Server is not registered.", 20));
+
+                // A failed update read back at the next start: no retry for hours, and its code.
+                install.Cli("/stop");
+                install.CliUntil("is not running", 20);
+                File.WriteAllText(log, $"Update started\nEND {System.DateTime.Now.Ticks} 4\n");
+                install.Cli("/start");
+                RefreshUntil(m => m.UpdateErrorCode == 4, 20);
+                Assert.Equal(-2, manager.UpdateRestartTime);
+                Assert.Equal(4, manager.UpdateErrorCode);
+            }
+        }
+    }
+}
