@@ -30,11 +30,17 @@ namespace ZalvoTro.Tests
         {
             Directory.CreateDirectory(Dir);
             Directory.CreateDirectory(Scm);
-            foreach (var file in Directory.GetFiles(Path.Combine(Repo, "bin")).Where(x => !x.EndsWith(".pdb")))
+            // The programs only, not what a service run in bin/ may have left there.
+            foreach (var file in Directory.GetFiles(Path.Combine(Repo, "bin")).Where(x => new[] { ".exe", ".dll", ".so", ".crt", ".config" }.Contains(Path.GetExtension(x))))
                 File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
         }
 
-        public void RegisterService() => File.WriteAllText(Path.Combine(Scm, "ZalvoTro.service"), Path.Combine(Dir, "RalvoVex.exe"));
+        public void RegisterService()
+        {
+            if (!Directory.Exists(Registry))
+                SetRegistry("");
+            File.WriteAllText(Path.Combine(Scm, "ZalvoTro.service"), Path.Combine(Dir, "RalvoVex.exe"));
+        }
 
         public void RegisterDriver() => File.WriteAllText(Path.Combine(Scm, "ZalvoTroDriver.device"), "Stopped");
 
@@ -50,10 +56,13 @@ namespace ZalvoTro.Tests
         }
 
         /// <summary>
-        /// The installer's settings under HKLM\SOFTWARE\ZalvoTro, in Mono's registry files.
+        /// The installer's settings under HKLM\SOFTWARE\ZalvoTro, in Mono's registry files. The
+        /// server host is a port of this machine unless given, never the code's default host.
         /// </summary>
         public void SetRegistry(string values)
         {
+            if (!values.Contains("\"ServerHost\""))
+                values += "<value name=\"ServerHost\" type=\"string\">127.0.0.1:" + ServiceTests.FreePort() + "</value>";
             var key = Path.Combine(Registry, "LocalMachine", "software", "zalvotro");
             Directory.CreateDirectory(key);
             File.WriteAllText(Path.Combine(key, "values.xml"), "<values>" + values + "</values>");
@@ -115,7 +124,7 @@ namespace ZalvoTro.Tests
                 for (var i = 0; i < 50 && File.Exists(lockFile); i++)
                     Thread.Sleep(200);
             }
-            if (Environment.GetEnvironmentVariable("ZT_KEEP") == null) Directory.Delete(Root, true); else Console.WriteLine("KEPT " + Root);
+            Directory.Delete(Root, true);
         }
     }
 }

@@ -31,6 +31,7 @@ namespace RalvoVex
         private readonly DownloadManager Downloads;
         private readonly CancellationTokenSource CancelTs = new CancellationTokenSource();
         private readonly object exchangeLock = new object();
+        private readonly object configLock = new object();
         private TcpClient tcpClient;
         private StreamReader reader;
         private StreamWriter writer;
@@ -194,16 +195,22 @@ namespace RalvoVex
             return !CancelTs.IsCancellationRequested;
         }
 
-        private static void ProcessConfig(ServerConfigurationMessage config)
+        /// <summary>
+        /// Called by the link and by finished downloads, one at a time.
+        /// </summary>
+        private void ProcessConfig(ServerConfigurationMessage config)
         {
-            IsapiManager.ProcessConfig(config);
-            try
+            lock (configLock)
             {
-                FirewallManager.ProcessConfig(config);
-            }
-            catch (Exception ex)
-            {
-                LogError("Failed to process the firewall configuration.", 7, ex);
+                IsapiManager.ProcessConfig(config);
+                try
+                {
+                    FirewallManager.ProcessConfig(config);
+                }
+                catch (Exception ex)
+                {
+                    LogError("Failed to process the firewall configuration.", 7, ex);
+                }
             }
         }
 
