@@ -1,7 +1,11 @@
+using Newtonsoft.Json;
+using RalvoVex.Managers;
+using RalvoVex.WebPortalConnect;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -125,6 +129,62 @@ namespace ZalvoTro.Tests
                     Thread.Sleep(200);
             }
             Directory.Delete(Root, true);
+        }
+    }
+
+    /// <summary>
+    /// The test process's working directory (where the service's classes keep ZalvoTro\) and
+    /// Service Control Manager stand-in folder moved to an empty folder of their own for a test, and
+    /// the service's cached registry settings set here (verbose off, the support modes); all put
+    /// back at the end.
+    /// </summary>
+    public sealed class WorkFolder : IDisposable
+    {
+        private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "zalvotro-work-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        static WorkFolder()
+        {
+            // Mono fixes the registry's folder at the process's first read: one of the tests' own.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "zalvotro-registry-" + Guid.NewGuid().ToString("N")));
+        }
+
+        public string WorkFile(string name) => Path.Combine(dir, "ZalvoTro", name);
+        private readonly string cwd = Environment.CurrentDirectory;
+        private readonly string scm = Environment.GetEnvironmentVariable("ZALVOTRO_SCM");
+        private readonly object verbose = Setting("_verbose").GetValue(null), modes = Setting("_supportMode").GetValue(null);
+
+        public WorkFolder()
+        {
+            Environment.CurrentDirectory = dir;
+            Environment.SetEnvironmentVariable("ZALVOTRO_SCM", dir);
+            Setting("_verbose").SetValue(null, false);
+        }
+
+        private static FieldInfo Setting(string name) => typeof(RegistryManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+
+        public static void SetModes(SupportModesEnum modes) => Setting("_supportMode").SetValue(null, modes);
+
+        public static ServerConfigurationMessage Example() =>
+            JsonConvert.DeserializeObject<ServerConfigurationMessage>(File.ReadAllText(Path.Combine(Install.Example, "config.json")));
+
+        /// <summary>
+        /// Whether the condition came true within the given seconds.
+        /// </summary>
+        public static bool Until(Func<bool> condition, int seconds)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); !condition(); Thread.Sleep(500))
+                if (DateTime.Now > end)
+                    return false;
+            return true;
+        }
+
+        public void Dispose()
+        {
+            Environment.CurrentDirectory = cwd;
+            Environment.SetEnvironmentVariable("ZALVOTRO_SCM", scm);
+            Setting("_verbose").SetValue(null, verbose);
+            Setting("_supportMode").SetValue(null, modes);
+            Directory.Delete(dir, true);
         }
     }
 }

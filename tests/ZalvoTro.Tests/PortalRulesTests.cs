@@ -12,15 +12,14 @@ namespace ZalvoTro.Tests
         [Fact]
         public void DownloadsAreSavedUnderTheirNamesAndABrokenHeaderIsRetried()
         {
-            var data = Path.Combine(ServiceRulesTests.Folder, "portal-data");
-            Directory.CreateDirectory(data);
-            foreach (var file in Directory.GetFiles(Path.Combine(Install.Example, "data")))
-                File.Copy(file, Path.Combine(data, Path.GetFileName(file)), true);
-            File.WriteAllText(Path.Combine(data, "Multiset9.bin"), "not a multiset file");
-
-            using (var portal = new PortalStandIn.PortalServer(0, Path.Combine(Install.Example, "config.json"), data, data))
+            using (var work = new WorkFolder())
+            using (var portal = new PortalStandIn.PortalServer(0, Path.Combine(Install.Example, "config.json"), "portal-data", "portal-data"))
             using (var downloads = new DownloadManager("device-key"))
             {
+                var data = Directory.CreateDirectory("portal-data").FullName;
+                foreach (var file in Directory.GetFiles(Path.Combine(Install.Example, "data")))
+                    File.Copy(file, Path.Combine(data, Path.GetFileName(file)));
+                File.WriteAllText(Path.Combine(data, "Multiset9.bin"), "not a multiset file");
                 portal.Start();
                 RalvoVex.RalvoVex.ServerHost = "127.0.0.1:" + portal.Port;
                 var done = new ManualResetEventSlim();
@@ -31,13 +30,13 @@ namespace ZalvoTro.Tests
                 downloads.Download(DownloadManager.FileType.Multiset, 9, 1);
                 Thread.Sleep(3000);
                 Assert.True(downloads.IsDownloading);
-                Assert.False(File.Exists(ServiceRulesTests.WorkFile("ipbl9.bin")));
+                Assert.False(File.Exists(work.WorkFile("ipbl9.bin")));
 
                 File.Copy(Path.Combine(data, "Multiset2.bin"), Path.Combine(data, "Multiset9.bin"), true);
                 Assert.True(done.Wait(10000));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(data, "Multiset1.bin")), File.ReadAllBytes(ServiceRulesTests.WorkFile("ipbl1.bin")));
-                Assert.Equal(File.ReadAllBytes(Path.Combine(data, "StaticResponse4.bin")), File.ReadAllBytes(ServiceRulesTests.WorkFile("ipbr4.bin")));
-                Assert.True(File.Exists(ServiceRulesTests.WorkFile("ipbl9.bin")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(data, "Multiset1.bin")), File.ReadAllBytes(work.WorkFile("ipbl1.bin")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(data, "StaticResponse4.bin")), File.ReadAllBytes(work.WorkFile("ipbr4.bin")));
+                Assert.True(File.Exists(work.WorkFile("ipbl9.bin")));
             }
         }
 

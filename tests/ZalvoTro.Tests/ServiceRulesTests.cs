@@ -12,25 +12,10 @@ using ZalvoTro.Lzma;
 namespace ZalvoTro.Tests
 {
     /// <summary>
-    /// The service's own rules, in this process: its registry (Isapi and Driver modes on) and its
-    /// work folder "ZalvoTro" under a temp working directory.
+    /// The service's own rules, in this process.
     /// </summary>
     public class ServiceRulesTests
     {
-        public static readonly string Folder = Path.Combine(Path.GetTempPath(), "zalvotro-inprocess-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-
-        static ServiceRulesTests()
-        {
-            var key = Directory.CreateDirectory(Path.Combine(Folder, "registry", "LocalMachine", "software", "zalvotro")).FullName;
-            File.WriteAllText(Path.Combine(key, "values.xml"),
-                "<values><value name=\"Isapi\" type=\"int\">1</value><value name=\"Driver\" type=\"int\">1</value></values>");
-            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Folder, "registry"));
-            Environment.SetEnvironmentVariable("ZALVOTRO_SCM", Path.Combine(Folder, "scm"));
-            Environment.CurrentDirectory = Folder;
-        }
-
-        public static string WorkFile(string name) => Path.Combine(Folder, "ZalvoTro", name);
-
         private static FirewallRuleMessage Rule(int id, params ushort[] ports) => new FirewallRuleMessage
         {
             Id = id, Name = "Rule " + id, RegularMultiset = new DownloadableFileInfo { Id = 3, Ver = 1 },
@@ -40,9 +25,20 @@ namespace ZalvoTro.Tests
         [Fact]
         public void FirewallConfigFileAndItsInvalidPorts()
         {
-            FirewallManager.ProcessConfig(new ServerConfigurationMessage { ConfigVer = 42, FirewallRules = new[] { Rule(7, 80, 90) } });
+            using (var work = new WorkFolder())
+            {
+                WorkFolder.SetModes(SupportModesEnum.FW);
+                FirewallManager.ProcessConfig(new ServerConfigurationMessage { ConfigVer = 42, FirewallRules = new[] { Rule(7, 80, 90) } });
+                AssertConfigFile(File.ReadAllBytes(work.WorkFile("ipbc.bin")));
 
-            var bytes = File.ReadAllBytes(WorkFile("ipbc.bin"));
+                // An odd port list is refused before the rules change.
+                Assert.ThrowsAny<Exception>(() => FirewallManager.ProcessConfig(new ServerConfigurationMessage { ConfigVer = 43, FirewallRules = new[] { Rule(8, 80) } }));
+                Assert.Equal(7, FirewallManager.Rules.Single().Id);
+            }
+        }
+
+        private static void AssertConfigFile(byte[] bytes)
+        {
             Assert.Equal("IBC", Encoding.ASCII.GetString(bytes, 0, 3));
             Assert.Equal(2, bytes[3]);
             uint crc = 0;
@@ -57,10 +53,6 @@ namespace ZalvoTro.Tests
             Assert.Equal(500, BitConverter.ToUInt16(bytes, rules + 6));
             Assert.Equal(1, bytes[rules + 8]);
             Assert.Equal(new byte[] { 80, 0, 90, 0, 6, 2 }, bytes.Skip(rules + 9).ToArray());
-
-            // An odd port list is refused before the rules change.
-            Assert.ThrowsAny<Exception>(() => FirewallManager.ProcessConfig(new ServerConfigurationMessage { ConfigVer = 43, FirewallRules = new[] { Rule(8, 80) } }));
-            Assert.Equal(7, FirewallManager.Rules.Single().Id);
         }
 
         [Fact]
@@ -78,11 +70,14 @@ namespace ZalvoTro.Tests
                     gzip.Write(Encoding.UTF8.GetBytes(body), 0, Encoding.UTF8.GetByteCount(body));
                 return ms.ToArray();
             }
-            FileManager.SaveFile("ipbr5.bin", File(5, "<h1>Blocked</h1>"));
-            FileManager.SaveFile("ipbr6.bin", File(5, "wrong"));
+            using (new WorkFolder())
+            {
+                FileManager.SaveFile("ipbr5.bin", File(5, "<h1>Blocked</h1>"));
+                FileManager.SaveFile("ipbr6.bin", File(5, "wrong"));
 
-            Assert.Equal("<h1>Blocked</h1>", FileManager.ReadStaticResponse(5));
-            Assert.Null(FileManager.ReadStaticResponse(6));
+                Assert.Equal("<h1>Blocked</h1>", FileManager.ReadStaticResponse(5));
+                Assert.Null(FileManager.ReadStaticResponse(6));
+            }
         }
 
         [Fact]
