@@ -104,13 +104,23 @@ namespace ZalvoTro.Tests
         public string Cli(params string[] args) => Run(Path.Combine(Dir, "ZalvoTro.exe"), args);
 
         /// <summary>
+        /// Whether the condition came true within the given seconds, asked every half second.
+        /// </summary>
+        public static bool Until(Func<bool> condition, int seconds)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); !condition(); Thread.Sleep(500))
+                if (DateTime.Now > end)
+                    return false;
+            return true;
+        }
+
+        /// <summary>
         /// Runs the CLI until its output holds the text, for at most the given seconds.
         /// </summary>
         public string CliUntil(string text, int seconds, params string[] args)
         {
             var output = "";
-            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end && !output.Contains(text); Thread.Sleep(500))
-                output = Cli(args);
+            Until(() => (output = Cli(args)).Contains(text), seconds);
             return output;
         }
 
@@ -125,8 +135,7 @@ namespace ZalvoTro.Tests
             if (File.Exists(lockFile))
             {
                 Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
-                for (var i = 0; i < 50 && File.Exists(lockFile); i++)
-                    Thread.Sleep(200);
+                Until(() => !File.Exists(lockFile), 10);
             }
             Directory.Delete(Root, true);
         }
@@ -166,17 +175,6 @@ namespace ZalvoTro.Tests
 
         public static ServerConfigurationMessage Example() =>
             JsonConvert.DeserializeObject<ServerConfigurationMessage>(File.ReadAllText(Path.Combine(Install.Example, "config.json")));
-
-        /// <summary>
-        /// Whether the condition came true within the given seconds.
-        /// </summary>
-        public static bool Until(Func<bool> condition, int seconds)
-        {
-            for (var end = DateTime.Now.AddSeconds(seconds); !condition(); Thread.Sleep(500))
-                if (DateTime.Now > end)
-                    return false;
-            return true;
-        }
 
         public void Dispose()
         {

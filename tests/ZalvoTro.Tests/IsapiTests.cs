@@ -1,10 +1,10 @@
 using Newtonsoft.Json.Linq;
 using PortalStandIn;
 using RalvoVex.ISAPI;
+using RalvoVex.Managers;
 using RalvoVex.WebPortalConnect;
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
@@ -115,16 +115,7 @@ namespace ZalvoTro.Tests
         {
             using (new WorkFolder())
             {
-                // The static response as downloaded: "IBR", revision, id, version, gzipped body.
-                using (var writer = new BinaryWriter(File.Create(Path.Combine(Directory.CreateDirectory("ZalvoTro").FullName, "ipbr4.bin"))))
-                {
-                    writer.Write(Encoding.ASCII.GetBytes("IBR"));
-                    writer.Write((byte)1);
-                    writer.Write(4);
-                    writer.Write(1L);
-                    using (var gzip = new GZipStream(writer.BaseStream, CompressionMode.Compress, true))
-                        gzip.Write(Encoding.ASCII.GetBytes("Go away"), 0, 7);
-                }
+                FileManager.SaveFile("ipbr4.bin", ServiceRulesTests.StaticResponseFile(4, "Go away"));
                 var shop = new Website(1, "Shop");
                 var blog = new Website(2, "Blog");
                 IsapiManager.Websites.Clear();
@@ -169,7 +160,7 @@ namespace ZalvoTro.Tests
                 install.Cli("/r", "KEY-0001", "web", "/serverHost=127.0.0.1:" + portal.Port);
                 portal.MarkPaid("KEY-0001");
                 var file = Path.Combine(install.Dir, @"inetsrv\config\", "applicationHost.config");
-                Assert.True(WorkFolder.Until(() => File.ReadAllText(file).Contains("ZalvoTro_64Bit"), 40));
+                Assert.True(Install.Until(() => File.ReadAllText(file).Contains("ZalvoTro_64Bit"), 40));
 
                 // Renamed as IIS renames a site: its name and its <location> path.
                 File.WriteAllText(file, File.ReadAllText(file).Replace("\"Shop\"", "\"Outlet\""));
@@ -178,7 +169,7 @@ namespace ZalvoTro.Tests
                 var config = XDocument.Parse(File.ReadAllText(file));
                 config.Descendants("site").Remove();
                 File.WriteAllText(file, config.ToString());
-                Assert.True(WorkFolder.Until(() => install.ReadEventLog().Contains("1 websites was removed from IIS."), 15));
+                Assert.True(Install.Until(() => install.ReadEventLog().Contains("1 websites was removed from IIS."), 15));
                 Assert.DoesNotContain("Outlet", install.Cli());
             }
         }

@@ -43,7 +43,7 @@ namespace ZalvoTro.Tests
         /// <summary>
         /// A copy of a program whose product version is 1.0.0.9, newer than the build's 1.0.0.0.
         /// </summary>
-        public static void CopyAsNewerVersion(string from, string to)
+        private static void CopyAsNewerVersion(string from, string to)
         {
             var bytes = File.ReadAllBytes(from);
             var old = Encoding.Unicode.GetBytes("1.0.0.0");
@@ -62,13 +62,7 @@ namespace ZalvoTro.Tests
         private static void RefreshUntil(System.Func<ServiceConnectManager, bool> condition, int seconds)
         {
             var manager = ServiceConnectManager.Current;
-            for (int i = 0; i < seconds * 2; i++)
-            {
-                manager.Refresh().Wait();
-                if (condition(manager))
-                    return;
-                Thread.Sleep(500);
-            }
+            Install.Until(() => { manager.Refresh().Wait(); return condition(manager); }, seconds);
         }
 
         [Fact]
@@ -94,8 +88,7 @@ namespace ZalvoTro.Tests
 
                 manager.UpdateNow().Wait();
                 var log = Path.Combine(install.Dir, "ZalvoTroUpdateLog.txt");
-                for (int i = 0; i < 60 && !(File.Exists(log) && File.ReadAllText(log).Contains("END")); i++)
-                    Thread.Sleep(1000);
+                Install.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("END"), 60);
                 Assert.Matches("END [0-9]+ 0", File.ReadAllText(log));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(app, "RalvoVex.exe")), File.ReadAllBytes(Path.Combine(install.Dir, "RalvoVex.exe")));
                 Assert.Contains("Server is not registered.", install.CliUntil("Server is not registered.", 20));

@@ -1,7 +1,6 @@
 using PortalStandIn;
 using System;
 using System.IO;
-using System.Threading;
 using Xunit;
 
 namespace ZalvoTro.Tests
@@ -54,8 +53,7 @@ namespace ZalvoTro.Tests
                     Assert.True(File.Exists(Path.Combine(install.Dir, "ZalvoTro", file)), file);
 
                 Assert.Contains("The server has been renamed.", install.Cli("/rn", "shop", "front"));
-                for (var i = 0; i < 20 && portal.GetDeviceName("KEY-0001") != "shop front"; i++)
-                    Thread.Sleep(500);
+                Install.Until(() => portal.GetDeviceName("KEY-0001") == "shop front", 10);
                 Assert.Equal("shop front", portal.GetDeviceName("KEY-0001"));
             }
         }

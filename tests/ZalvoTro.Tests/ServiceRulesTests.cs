@@ -55,25 +55,29 @@ namespace ZalvoTro.Tests
             Assert.Equal(new byte[] { 80, 0, 90, 0, 6, 2 }, bytes.Skip(rules + 9).ToArray());
         }
 
+        /// <summary>
+        /// A static response file as downloaded: "IBR", revision, id, version, gzipped body.
+        /// </summary>
+        public static byte[] StaticResponseFile(int id, string body)
+        {
+            var ms = new MemoryStream();
+            var writer = new BinaryWriter(ms);
+            writer.Write(Encoding.ASCII.GetBytes("IBR"));
+            writer.Write((byte)1);
+            writer.Write(id);
+            writer.Write(1L);
+            using (var gzip = new GZipStream(ms, CompressionMode.Compress, true))
+                gzip.Write(Encoding.UTF8.GetBytes(body), 0, Encoding.UTF8.GetByteCount(body));
+            return ms.ToArray();
+        }
+
         [Fact]
         public void StaticResponseIsReadOnlyUnderItsOwnId()
         {
-            byte[] File(int id, string body)
-            {
-                var ms = new MemoryStream();
-                var writer = new BinaryWriter(ms);
-                writer.Write(Encoding.ASCII.GetBytes("IBR"));
-                writer.Write((byte)1);
-                writer.Write(id);
-                writer.Write(1L);
-                using (var gzip = new GZipStream(ms, CompressionMode.Compress, true))
-                    gzip.Write(Encoding.UTF8.GetBytes(body), 0, Encoding.UTF8.GetByteCount(body));
-                return ms.ToArray();
-            }
             using (new WorkFolder())
             {
-                FileManager.SaveFile("ipbr5.bin", File(5, "<h1>Blocked</h1>"));
-                FileManager.SaveFile("ipbr6.bin", File(5, "wrong"));
+                FileManager.SaveFile("ipbr5.bin", StaticResponseFile(5, "<h1>Blocked</h1>"));
+                FileManager.SaveFile("ipbr6.bin", StaticResponseFile(5, "wrong"));
 
                 Assert.Equal("<h1>Blocked</h1>", FileManager.ReadStaticResponse(5));
                 Assert.Null(FileManager.ReadStaticResponse(6));
