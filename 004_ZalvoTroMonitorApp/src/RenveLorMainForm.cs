@@ -308,7 +308,7 @@ namespace ZalvoTro.MonitorApp
 
 			if (manager.Status != ClientStatus.Success)
 			{
-				// Any status other than None replaces the main layout. The wait wheel shows only
+				// Any status other than Success replaces the main layout. The wait wheel shows only
 				// when the status is not an error, and Start shows only when the service can be
 				// started.
 				ShowLoadingLayout(GetStatusMessage(manager.Status), !manager.IsError, manager.CanStartService);
@@ -689,7 +689,9 @@ namespace ZalvoTro.MonitorApp
 		private void RenveLorMainForm_Resize(object sender, EventArgs e)
 		{
 			var area = Screen.PrimaryScreen.WorkingArea;
-			Location = new Point(area.Width - Width, area.Height - Height);
+			Action anchor = () => Location = new Point(area.Width - Width, area.Height - Height);
+			// Mono puts the window back where it was once the resize's handlers have run, so the move waits.
+			if (IsHandleCreated) BeginInvoke(anchor); else anchor();
 		}
 
 		private void OpenPortalMenuItem_Click(object sender, EventArgs e) => Process.Start(DASHBOARD_URL);

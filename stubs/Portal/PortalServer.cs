@@ -105,12 +105,6 @@ namespace PortalStandIn
                 return devices.Values.LastOrDefault(x => x.Account == registrationKey)?.Name;
         }
 
-        public byte[][] GetBadIps()
-        {
-            lock (devices)
-                return badIps.ToArray();
-        }
-
         private void Serve(TcpClient client)
         {
             try

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -30,6 +31,13 @@ namespace ZalvoTro.Tests
                 Assert.Contains("Usage: ZalvoTro [Options] [Command]", install.Cli("/?"));
                 Assert.Contains("Unknown command.", install.Cli("/nothing"));
             }
+        }
+
+        [Fact]
+        public void VersionsListTheLibrary()
+        {
+            using (var install = new Install())
+                Assert.Contains("ZalvoTroLib: " + FileVersionInfo.GetVersionInfo(typeof(CliTests).Assembly.Location).ProductVersion, install.Cli("/v"));
         }
     }
 }

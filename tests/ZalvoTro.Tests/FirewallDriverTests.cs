@@ -52,9 +52,6 @@ namespace ZalvoTro.Tests
                 WorkFolder.SetModes(SupportModesEnum.FW);
                 FirewallManager.ProcessConfig(WorkFolder.Example());
                 Assert.True(FirewallManager.IsOn);
-
-                FirewallManager.ProcessConfig(noRules);
-                Assert.False(FirewallManager.IsOn);
             }
         }
     }

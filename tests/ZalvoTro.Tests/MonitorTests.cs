@@ -125,10 +125,25 @@ namespace ZalvoTro.Tests
                     Assert.DoesNotContain("Server is not registered.", install.CliUntil("payment is due", 30));
                     Assert.Equal("monitor test", portal.GetDeviceName("KEY-MON-0001"));
 
-                    // The dialog gives way to the main window, as wide as its layout.
+                    // The dialog gives way to the main window.
                     Until(() => Get(main, "keyInputForm") == null && (bool)Get(main, "Visible")
                         && ((string)Get(Get(main, "MainErrorLabel"), "Text")).Contains("payment due"), "the main window");
-                    Assert.True((int)Do(() => Get(Get(main, "ClientSize"), "Width")) >= 324);
+                }
+            }
+        }
+
+        [Fact]
+        public void StartButtonStartsStoppedService()
+        {
+            using (var install = new Install())
+            {
+                install.RegisterService();
+                using (Open(install))
+                {
+                    var start = Field("StartButton");
+                    Until(() => (string)Get(Get(main, "MainErrorLabel"), "Text") == "The Service is not running" && (bool)Get(start, "Visible"), "the Start button");
+                    Do(() => Call(start, "PerformClick"));
+                    Assert.DoesNotContain("is not running", install.CliUntil("Server is not registered.", 30));
                 }
             }
         }

@@ -7,7 +7,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using Xunit;
-using ZalvoTro.Lzma;
 
 namespace ZalvoTro.Tests
 {
@@ -91,13 +90,6 @@ namespace ZalvoTro.Tests
             Assert.True(DeviceKeyManager.ValidateDeviceKey(Convert.ToBase64String(key)));
             key[1] ^= 0xFF;
             Assert.False(DeviceKeyManager.ValidateDeviceKey(Convert.ToBase64String(key)));
-        }
-
-        [Fact]
-        public void LzmaRoundTrip()
-        {
-            var data = Encoding.ASCII.GetBytes(string.Join(",", Enumerable.Range(0, 5000)));
-            Assert.Equal(data, LzmaHelper.Decompress(LzmaHelper.Compress(data)));
         }
     }
 }

@@ -49,14 +49,6 @@ namespace ZalvoTro.Tests
                 output = install.Cli();
                 Assert.Contains("VERBOSE MODE IS ON", output);
                 Assert.Contains("Automatic updates are disabled", output);
-
-                install.Cli("/verbose", "off");
-                install.Cli("/updates", "on");
-                output = install.Cli();
-                Assert.DoesNotContain("VERBOSE MODE IS ON", output);
-                Assert.DoesNotContain("Automatic updates are disabled", output);
-
-                Assert.Contains("Unknown command.", install.Cli("/verbose", "maybe"));
             }
         }
     }

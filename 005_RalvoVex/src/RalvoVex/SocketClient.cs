@@ -166,6 +166,8 @@ namespace RalvoVex
             switch (answer.Answer)
             {
                 case WebPortalAnswerType.KeyAccepted:
+                    // Registered: later hellos carry the device key alone.
+                    RegistrationKey = DeviceName = null;
                     RalvoVex.Current.SetBeakon(answer.UserId);
                     RalvoVex.Current.Status = ServiceStatus.Connected;
                     break;
