@@ -1,6 +1,7 @@
 using PortalStandIn;
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace ZalvoTro.Tests
@@ -49,8 +50,9 @@ namespace ZalvoTro.Tests
                 Assert.Contains("Shop", output);
                 Assert.Contains("Firewall", output);
                 Assert.Contains("Block bad networks: 0", output);
-                foreach (var file in new[] { "ipbl1.bin", "ipbl2.bin", "ipbf3.bin", "ipbr4.bin" })
-                    Assert.True(File.Exists(Path.Combine(install.Dir, "ZalvoTro", file)), file);
+                // The rules show before their files are in.
+                var files = new[] { "ipbl1.bin", "ipbl2.bin", "ipbf3.bin", "ipbr4.bin" }.Select(x => Path.Combine(install.Dir, "ZalvoTro", x));
+                Assert.True(Install.Until(() => files.All(File.Exists), 20), "the rules' files");
 
                 Assert.Contains("The server has been renamed.", install.Cli("/rn", "shop", "front"));
                 Install.Until(() => portal.GetDeviceName("KEY-0001") == "shop front", 10);
