@@ -38,7 +38,6 @@ namespace PortalStandIn
         private readonly Dictionary<string, Device> devices = new Dictionary<string, Device>();
         private readonly List<string> accounts = new List<string>();
         private readonly HashSet<string> paidAccounts = new HashSet<string>();
-        private readonly List<byte[]> badIps = new List<byte[]>();
 
         /// <param name="port">0 takes a free port; Port tells which.</param>
         /// <param name="configFile">A ServerConfigurationMessage as JSON: the rules handed out.</param>
@@ -233,8 +232,6 @@ namespace PortalStandIn
                 var body = new byte[int.Parse(headers["Content-Length"])];
                 for (int read = 0; read < body.Length;)
                     read += stream.Read(body, read, body.Length - read);
-                lock (devices)
-                    badIps.Add(body);
                 Respond(stream, "200 OK", new byte[0]);
             }
             else if (method == "GET" && path.StartsWith("/client/get/") && path.EndsWith(".ashx"))
