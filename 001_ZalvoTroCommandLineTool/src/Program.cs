@@ -278,8 +278,15 @@ namespace ZalvoTro.CommandLineTool
             }
             string[] args = argsList.ToArray();
             // Options are removed before this point, so a call made only of options (e.g. just
-            // "/force") leaves args empty and this index throws; it runs inside the try in Start,
-            // so the user sees "Failed processing command." instead of a crash.
+            // "/force") has no command and shows the status, as a call without arguments does.
+            if (args.Length == 0)
+            {
+                if (await ShowStatus())
+                {
+                    ShowFilters();
+                }
+                return;
+            }
             string cmd = args[0].ToLowerInvariant();
             if (cmd == "/?")
             {

@@ -10,7 +10,11 @@ namespace ZalvoTro.Tests
         public void StatusWithoutServiceSaysNotInstalled()
         {
             using (var install = new Install())
+            {
                 Assert.Contains("Service is not installed.", install.Cli());
+                // Options alone are no command.
+                Assert.Contains("Service is not installed.", install.Cli("/force"));
+            }
         }
 
         [Fact]
