@@ -34,12 +34,20 @@ namespace ZalvoTro.Lib
             return buffer[0];
         }
         /// <summary>
-        /// A single ReadAsync may return fewer than len bytes, leaving the rest of the buffer zero.
+        /// Reads until len bytes are in, as a long message may arrive in pieces; a closed stream
+        /// leaves the rest of the buffer zero.
         /// </summary>
         private async Task<byte[]> ReadBytes(int len)
         {
             var buffer = new byte[len];
-            await ioStream.ReadAsync(buffer, 0, len, cancellationToken);
+            var read = 0;
+            while (read < len)
+            {
+                var count = await ioStream.ReadAsync(buffer, read, len - read, cancellationToken);
+                if (count == 0)
+                    break;
+                read += count;
+            }
             return buffer;
         }
 

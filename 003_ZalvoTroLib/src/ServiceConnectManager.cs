@@ -104,18 +104,35 @@ namespace ZalvoTro.Lib
 
         public int UpdateErrorCode { get; private set; }
 
-        private ServiceController GetService() => ServiceController.GetServices().FirstOrDefault(x => x.ServiceName == SERVICE_NAME);
+        /// <summary>
+        /// The other services' controllers are disposed here; the caller disposes the one it gets.
+        /// </summary>
+        private ServiceController GetService()
+        {
+            var services = ServiceController.GetServices();
+            foreach (var other in services.Where(x => x.ServiceName != SERVICE_NAME))
+                other.Dispose();
+            return services.FirstOrDefault(x => x.ServiceName == SERVICE_NAME);
+        }
 
 
         public async Task StartService()
         {
             if (CanStartService)
-                await Task.Run(() => GetService()?.Start());
+                await Task.Run(() =>
+                {
+                    using (var service = GetService())
+                        service?.Start();
+                });
         }
         public async Task StopService()
         {
             if (CanStopService)
-                await Task.Run(() => GetService()?.Stop());
+                await Task.Run(() =>
+                {
+                    using (var service = GetService())
+                        service?.Stop();
+                });
         }
 
         /// <summary>
@@ -126,21 +143,23 @@ namespace ZalvoTro.Lib
         {
             CanStartService = CanStopService = CanChangeSettings = CanSendCommand = false;
 
-            var service = GetService();
-            if (service == null)
+            using (var service = GetService())
             {
-                Status = ClientStatus.ErrorServiceNotInstalled;
-                return;
-            }
+                if (service == null)
+                {
+                    Status = ClientStatus.ErrorServiceNotInstalled;
+                    return;
+                }
 
-            // A stopped service drops the pipe, so the next request after a restart opens a new
-            // connection.
-            if (service.Status != ServiceControllerStatus.Running)
-            {
-                Status = ClientStatus.ErrorServiceNotRunning;
-                pipe.Disconnect();
-                CanStartService = true;
-                return;
+                // A stopped service drops the pipe, so the next request after a restart opens a
+                // new connection.
+                if (service.Status != ServiceControllerStatus.Running)
+                {
+                    Status = ClientStatus.ErrorServiceNotRunning;
+                    pipe.Disconnect();
+                    CanStartService = true;
+                    return;
+                }
             }
             CanStopService = true;
 

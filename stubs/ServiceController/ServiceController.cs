@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace System.ServiceProcess
 {
-    internal class ServiceController
+    internal class ServiceController : IDisposable
     {
         private static string Folder => Environment.GetEnvironmentVariable("ZALVOTRO_SCM")
             ?? Path.Combine(Path.GetTempPath(), "zalvotro-scm");
@@ -73,6 +73,11 @@ namespace System.ServiceProcess
         public void Refresh()
         {
             // Status is read afresh on every call.
+        }
+
+        public void Dispose()
+        {
+            // Nothing is held between calls.
         }
 
         public void Start()
