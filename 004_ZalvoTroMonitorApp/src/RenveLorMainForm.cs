@@ -223,7 +223,7 @@ namespace ZalvoTro.MonitorApp
 			}
 
 			var i = 0;
-			foreach (var f in manager.Filters)
+			foreach (var f in manager.Filters ?? Enumerable.Empty<IpbPipeResponseFilter>())
 			{
 				if (FiltersDropdown.Items[i++] as string != f.Name)
 				{
@@ -381,6 +381,8 @@ namespace ZalvoTro.MonitorApp
 				// keeps running and shows an error.
 				Process.Start(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "ZalvoTroUD.exe"),
 					"ibp--show-upd");
+				// Set first, so that OnClosing lets the exit go through instead of hiding.
+				needExit = true;
 				Application.Exit();
 			}
 			catch
@@ -402,6 +404,10 @@ namespace ZalvoTro.MonitorApp
 		private readonly Icon IconPending = Resources.logo;
 		private readonly Icon IconOk = Resources.logo_ok;
 		private readonly Icon IconError = Resources.logo_error;
+
+		// Made once and shared by the rows, as the rows are set on every refresh.
+		private readonly Font TitleFont = new Font(DefaultFont, FontStyle.Bold);
+		private readonly Font RuleActionFont = new Font(DefaultFont, FontStyle.Italic);
 
 		/// <summary>
 		/// The icon is compared by reference and reassigned only when it differs, so the tray icon
@@ -526,7 +532,7 @@ namespace ZalvoTro.MonitorApp
 			}
 
 			row.NameLabel.Text = name;
-			row.NameLabel.Font = new Font(DefaultFont, FontStyle.Bold);
+			row.NameLabel.Font = TitleFont;
 		}
 
 		private void SetRuleActionRow(int index, string name, string value)
@@ -543,7 +549,7 @@ namespace ZalvoTro.MonitorApp
 			}
 
 			row.NameLabel.Text = name;
-			row.NameLabel.Font = new Font(DefaultFont, FontStyle.Italic);
+			row.NameLabel.Font = RuleActionFont;
 
 			if (row.ValueLabel == null)
 			{
@@ -556,7 +562,7 @@ namespace ZalvoTro.MonitorApp
 		private void RefreshFilter()
 		{
 			var selectedName = FiltersDropdown.SelectedItem as string;
-			var filter = manager.Filters.FirstOrDefault(x => x.Name == selectedName);
+			var filter = manager.Filters?.FirstOrDefault(x => x.Name == selectedName);
 			if (filter == null)
 			{
 				filterGroupBox.Text = "No rules";
@@ -630,6 +636,10 @@ namespace ZalvoTro.MonitorApp
 				{
 					OnOpenMonitor(null, null);
 				}
+				else
+				{
+					mtx.ReleaseMutex();
+				}
 			}
 
 			// Another holder of this global mutex makes the monitor quit. needExit is set first so
@@ -640,6 +650,10 @@ namespace ZalvoTro.MonitorApp
 				{
 					needExit = true;
 					Close();
+				}
+				else
+				{
+					mtx.ReleaseMutex();
 				}
 			}
 		}
@@ -689,7 +703,7 @@ namespace ZalvoTro.MonitorApp
 		private void RenveLorMainForm_Resize(object sender, EventArgs e)
 		{
 			var area = Screen.PrimaryScreen.WorkingArea;
-			Action anchor = () => Location = new Point(area.Width - Width, area.Height - Height);
+			Action anchor = () => Location = new Point(area.Right - Width, area.Bottom - Height);
 			// Mono puts the window back where it was once the resize's handlers have run, so the move waits.
 			if (IsHandleCreated) BeginInvoke(anchor); else anchor();
 		}
