@@ -85,7 +85,11 @@ namespace ZalvoTro.UpdateApp
 				}
 
 				Log("Stopping the service...");
-				service.Stop();
+				// A service that is already stopped can't be stopped again.
+				if (service.Status != ServiceControllerStatus.Stopped)
+				{
+					service.Stop();
+				}
 				var tryCount = 0;
 				do
 				{
@@ -95,7 +99,7 @@ namespace ZalvoTro.UpdateApp
 					// Counts checks after each 2 s wait; the eleventh check that still finds the
 					// service not stopped gives up, so the stop wait lasts about 22 seconds at
 					// most.
-					if (tryCount++ >= 10)
+					if (tryCount++ >= 10 && service.Status != ServiceControllerStatus.Stopped)
 					{
 						Log("ERROR. Failed to stop the service. The current service status: " + service.Status + '.');
 						EndLog(4);

@@ -27,6 +27,12 @@ namespace ZalvoTro.Tests
 
                 File.WriteAllText(Path.Combine(install.Dir, "update", "ZalvoTro.exe"), "new");
                 Assert.Matches("^END [0-9]+ 3$", LastLogLine(install));
+
+                // A service that is already stopped is updated and started.
+                install.RegisterService();
+                Assert.Matches("^END [0-9]+ 0$", LastLogLine(install));
+                Assert.Equal("new", File.ReadAllText(Path.Combine(install.Dir, "ZalvoTro.exe")));
+                Assert.True(Install.Until(() => File.Exists(Path.Combine(install.Scm, "ZalvoTro.lock")), 10));
             }
         }
     }
