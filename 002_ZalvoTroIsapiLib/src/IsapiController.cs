@@ -198,10 +198,11 @@ namespace ZalvoTro.IsapiLib
 
         public void UninstallAllFilters()
         {
-            var serverManager = new ServerManager();
-            var config = serverManager.GetApplicationHostConfiguration();
-            foreach (var site in serverManager.Sites)
+            foreach (var site in new ServerManager().Sites)
             {
+                // A ServerManager is read-only once it has committed, so each site gets its own.
+                var serverManager = new ServerManager();
+                var config = serverManager.GetApplicationHostConfiguration();
                 var section = config.GetSection("system.webServer/isapiFilters", site.Name);
                 var collection = section.GetCollection();
                 var dirty = false; // true if something has changed.
@@ -215,8 +216,7 @@ namespace ZalvoTro.IsapiLib
                 }
                 if (dirty)
                 {
-                    // Changes are committed once per site that changed, with the same
-                    // ServerManager across all sites.
+                    // Changes are committed once per site that changed.
                     CommitChanges(serverManager);
                     try
                     {

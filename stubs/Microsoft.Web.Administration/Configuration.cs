@@ -1,5 +1,6 @@
 // Stand-in for IIS's management library Microsoft.Web.Administration (not served on NuGet): the
 // configuration sections of applicationHost.config, with only the members IsapiController calls.
+using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +21,20 @@ namespace Microsoft.Web.Administration
         public object this[string attributeName]
         {
             get => (string)Element.Attribute(attributeName);
-            set => Element.SetAttributeValue(attributeName, value.ToString());
+            set
+            {
+                CheckWritable();
+                Element.SetAttributeValue(attributeName, value.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Throws once the ServerManager that read this element has committed its changes.
+        /// </summary>
+        internal void CheckWritable()
+        {
+            if (Element.Document?.Annotation<ServerManager>() != null)
+                throw new InvalidOperationException("The configuration is read-only: its ServerManager has committed its changes. Use a new ServerManager.");
         }
     }
 
@@ -31,9 +45,17 @@ namespace Microsoft.Web.Administration
 
         public ConfigurationElement CreateElement(string elementTagName) => new ConfigurationElement(new XElement(elementTagName));
 
-        public void Add(ConfigurationElement element) => Element.Add(element.Element);
+        public void Add(ConfigurationElement element)
+        {
+            CheckWritable();
+            Element.Add(element.Element);
+        }
 
-        public void Remove(ConfigurationElement element) => element.Element.Remove();
+        public void Remove(ConfigurationElement element)
+        {
+            CheckWritable();
+            element.Element.Remove();
+        }
 
         public IEnumerator<ConfigurationElement> GetEnumerator() =>
             Element.Elements().Select(x => new ConfigurationElement(x)).ToList().GetEnumerator();

@@ -2,7 +2,8 @@
 // off Windows by 002's IsapiController, with only the members it calls. ServerManager reads
 // applicationHost.config, in IIS's own XML format, from the path IsapiController watches:
 // Path.Combine(SpecialFolder.System, @"inetsrv\config\"), which under Mono is a folder literally
-// named `inetsrv\config\` in the working directory. CommitChanges writes the file back.
+// named `inetsrv\config\` in the working directory. CommitChanges writes the file back; after it,
+// as in IIS, the configuration read through this ServerManager is read-only.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -37,6 +38,7 @@ namespace Microsoft.Web.Administration
         {
             using (var stream = File.Create(path))
                 document.Save(stream);
+            document.AddAnnotation(this);
         }
     }
 

@@ -17,7 +17,8 @@ namespace ZalvoTro.Tests
 
     /// <summary>
     /// One running service for the IIS and driver tests: Isapi and Driver modes, the driver device,
-    /// an http site Shop (id 1) and an ftp-only site Files (id 2), registered and paid. Its state is
+    /// an http site Shop (id 1) and an ftp-only site Files (id 2), each with an old filter,
+    /// registered and paid. Its state is
     /// kept once all filters are in place; Stop() stops it once.
     /// </summary>
     public sealed class FilteredService : IDisposable
@@ -41,6 +42,11 @@ namespace ZalvoTro.Tests
             PortalTests.SetUpFilters(Install);
             Install.SetIisSites(IsapiTests.Site("Shop", 1, "http") + IsapiTests.Site("Files", 2, "ftp"),
                 "<add name=\"ShopPool\" /><add name=\"FilesPool\" />");
+            // Filters that an earlier run left on both sites, which the start removes.
+            Func<string, string> leftover = site => $"<location path=\"{site}\"><system.webServer><isapiFilters>"
+                + "<filter name=\"ZalvoTro_64Bit\" path=\"old.dll\" preCondition=\"bitness64\" /></isapiFilters></system.webServer></location>";
+            var file = Path.Combine(Install.Dir, @"inetsrv\config\", "applicationHost.config");
+            File.WriteAllText(file, File.ReadAllText(file).Replace("</configuration>", leftover("Shop") + leftover("Files") + "</configuration>"));
             Install.Cli("/start");
             Install.Cli("/r", "KEY-0001", "web", "/serverHost=127.0.0.1:" + Portal.Port);
             Portal.MarkPaid("KEY-0001");
@@ -141,6 +147,11 @@ namespace ZalvoTro.Tests
                 Assert.Equal("/", text());
                 Assert.Equal("Go away", text());
                 Assert.Equal(shop.Config.Length, reader.BaseStream.Position);
+
+                // A static response too long for the filter's two-byte lengths: no config is cut.
+                FileManager.SaveFile("ipbr4.bin", ServiceRulesTests.StaticResponseFile(4, new string('x', 70000)));
+                IsapiManager.ProcessConfig(WorkFolder.Example());
+                Assert.Equal(shop.Config.Length - 2, BitConverter.ToUInt16(shop.Config, 0));
 
                 // Rules gone for the site: its filtering ends.
                 IsapiManager.ProcessConfig(new ServerConfigurationMessage());

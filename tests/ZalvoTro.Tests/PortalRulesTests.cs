@@ -41,13 +41,14 @@ namespace ZalvoTro.Tests
         }
 
         /// <summary>
-        /// A copy of a program whose product version is 1.0.0.9, newer than the build's 1.0.0.0.
+        /// A copy of a program whose product version, the build's 1.0.0.0, is replaced by another
+        /// of seven characters, such as 1.0.0.9.
         /// </summary>
-        private static void CopyAsNewerVersion(string from, string to)
+        private static void CopyAsVersion(string from, string to, string version)
         {
             var bytes = File.ReadAllBytes(from);
             var old = Encoding.Unicode.GetBytes("1.0.0.0");
-            var newer = Encoding.Unicode.GetBytes("1.0.0.9");
+            var newer = Encoding.Unicode.GetBytes(version);
             for (int i = 0; i + old.Length <= bytes.Length; i++)
             {
                 int j = 0;
@@ -72,8 +73,11 @@ namespace ZalvoTro.Tests
             using (var portal = PortalTests.StartPortal(install))
             {
                 var app = Path.Combine(install.Root, "portal-app");
-                CopyAsNewerVersion(Path.Combine(install.Dir, "ZalvoTro.exe"), Path.Combine(app, "ZalvoTro.exe"));
-                CopyAsNewerVersion(Path.Combine(install.Dir, "RalvoVex.exe"), Path.Combine(app, "RalvoVex.exe"));
+                CopyAsVersion(Path.Combine(install.Dir, "ZalvoTro.exe"), Path.Combine(app, "ZalvoTro.exe"), "1.0.0.9");
+                CopyAsVersion(Path.Combine(install.Dir, "RalvoVex.exe"), Path.Combine(app, "RalvoVex.exe"), "1.0.0.9");
+                // The same version as the portal's, with a suffix: up to date.
+                File.Copy(Path.Combine(install.Dir, "ZalvoTroLib.dll"), Path.Combine(app, "ZalvoTroLib.dll"));
+                CopyAsVersion(Path.Combine(app, "ZalvoTroLib.dll"), Path.Combine(install.Dir, "ZalvoTroLib.dll"), "1.0.0-b");
                 install.SetRegistry("<value name=\"ServerHost\" type=\"string\">127.0.0.1:" + portal.Port + "</value>");
                 install.RegisterService();
                 System.Environment.SetEnvironmentVariable("ZALVOTRO_SCM", install.Scm);
@@ -85,6 +89,7 @@ namespace ZalvoTro.Tests
                 Assert.InRange(manager.UpdateRestartTime, 1, 300);
                 Assert.Equal(File.ReadAllBytes(Path.Combine(app, "ZalvoTro.exe")), File.ReadAllBytes(Path.Combine(install.Dir, "ZalvoTro.exe")));
                 Assert.True(File.Exists(Path.Combine(install.Dir, "update", "RalvoVex.exe")));
+                Assert.False(File.Exists(Path.Combine(install.Dir, "update", "ZalvoTroLib.dll")));
 
                 manager.UpdateNow().Wait();
                 var log = Path.Combine(install.Dir, "ZalvoTroUpdateLog.txt");

@@ -71,8 +71,13 @@ namespace ZalvoTro.Tests
                 install.SetRegistry("<value name=\"DeviceKey\" type=\"string\">" + RalvoVex.WebPortalConnect.DeviceKeyManager.GenerateDeviceKey()
                     + "</value><value name=\"ServerHost\" type=\"string\">127.0.0.1:" + portal.Port + "</value>");
                 install.RegisterService();
+                // Data files of the refused key, which are all deleted.
+                var files = new[] { "ipbl1.bin", "ipbf3.bin", "ipbr4.bin" }.Select(x => Path.Combine(Directory.CreateDirectory(Path.Combine(install.Dir, "ZalvoTro")).FullName, x)).ToArray();
+                foreach (var file in files)
+                    File.WriteAllText(file, "old");
                 install.Cli("/start");
                 Assert.Contains("Server declined authentication. A new registration is required.", install.CliUntil("declined", 20));
+                Assert.DoesNotContain(files, File.Exists);
 
                 Assert.Contains("Invalid key.", install.Cli("/r", "ABCD", "web", "server"));
                 Assert.Contains("Invalid name.", install.Cli("/r", "ABCDEFG", "web!server"));

@@ -44,7 +44,9 @@ namespace RalvoVex
                     StopDisconnectTimer(string.Format("service status: {0}", value));
                 }
                 
-                if (value == ServiceStatus.Connected) { StartFiltering(); StopDisconnectTimer("connection restored"); }
+                // Under the timer's lock, so that a countdown ending meanwhile can't stop the
+                // filtering again.
+                if (value == ServiceStatus.Connected) { lock (DisconnectTimer) { StartFiltering(); StopDisconnectTimer("connection restored"); } }
 
                 if (value == ServiceStatus.NoKey || value == ServiceStatus.WrongKey)
                     FileManager.DeleteFiles();
@@ -94,7 +96,11 @@ namespace RalvoVex
 
         private void DisconnectTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            if (--DisconnectCountdown <= 0) { DisconnectTimer.Stop(); StopFiltering("web portal connection timeout"); }
+            lock (DisconnectTimer)
+            {
+                // A tick that waited for the lock while the connection came back finds the timer stopped.
+                if (DisconnectTimer.Enabled && --DisconnectCountdown <= 0) { DisconnectTimer.Stop(); StopFiltering("web portal connection timeout"); }
+            }
         }
 
         public string ServerName { get; set; }

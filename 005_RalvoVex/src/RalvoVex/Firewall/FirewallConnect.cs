@@ -259,14 +259,20 @@ namespace RalvoVex.Firewall
                 if (ec != 0)
                 {
                     SetStatus(DriverStatus.FailedSetFilters, errorCode: (long)ec, failedStep: failedStep);
+                    // The library connection is open: it is closed, so that a retry opens a new one.
+                    DriverDisconnect();
                     return;
                 }
             }
             catch (Exception ex)
             {
                 SetStatus(DriverStatus.FailedSetFilters, ex);
+                DriverDisconnect();
                 return;
             }
+
+            // Filtering runs from here on, so Stop must reach it even if the reload fails.
+            SetStatus(DriverStatus.Connected);
 
             // Filtering starts before any configuration is loaded, so the current key-protected
             // configuration is requested right away.

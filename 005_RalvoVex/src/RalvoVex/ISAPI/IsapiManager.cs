@@ -16,7 +16,7 @@ namespace RalvoVex.ISAPI
 {
     public static class IsapiManager
     {
-        public static List<Website> Websites { get; } = new List<Website>();
+        public static List<Website> Websites { get; private set; } = new List<Website>();
         private static readonly Timer timer = new Timer(1000);
         private static readonly string HeaderName = GetHeaderName();
         public static bool Enabled { get; set; } = true;
@@ -49,7 +49,8 @@ namespace RalvoVex.ISAPI
             {
                 ScrapersContains = message.ScrapersContains;
                 ExploitsContains = message.ExploitsContains;
-                RuleNames.Clear();
+                lock (RuleNames)
+                    RuleNames.Clear();
 
                 var newConfigWebsites = Websites.Select(x => x.Id).ToList();
 
@@ -74,8 +75,9 @@ namespace RalvoVex.ISAPI
 
                                 foreach (var rule in message.WebsiteRules[siteId])
                                 {
-                                    if (!RuleNames.ContainsKey(rule.Id))
-                                        RuleNames.Add(rule.Id, rule.Name);
+                                    lock (RuleNames)
+                                        if (!RuleNames.ContainsKey(rule.Id))
+                                            RuleNames.Add(rule.Id, rule.Name);
 
                                     writer.Write(rule.Id);
                                     writer.Write((byte)rule.Type);
@@ -95,6 +97,11 @@ namespace RalvoVex.ISAPI
                                     }
                                     Write(staticResponse, false, writer);
                                 }
+
+                                // The filter reads two-byte lengths, so a longer config would reach
+                                // it cut.
+                                if (memoryStream.Length - 2 > ushort.MaxValue)
+                                    throw new Exception($"The config for {website.Name} is too long ({memoryStream.Length - 2} bytes).");
 
                                 writer.Seek(0, SeekOrigin.Begin);
                                 writer.Write((ushort)(memoryStream.Length - 2));
@@ -185,6 +192,9 @@ namespace RalvoVex.ISAPI
 
         public static void Stop()
         {
+            // A tick still running turns the timer back on at its end; with no handler, the timer
+            // does nothing more.
+            timer.Elapsed -= Timer_Elapsed;
             timer.Enabled = false;
             IsapiPipeServer.Stop();
 
@@ -233,7 +243,10 @@ namespace RalvoVex.ISAPI
                             if (website.PingError != pingResult)
                             {
                                 if (pingResult == null)
+                                {
                                     Log($"ISAPI ping for {website.Name} successful.", 14, LogLevel.Verbose);
+                                    website.PingError = null;
+                                }
                                 else
                                 {
                                     if (website.SecondsSinceFilterInstall > 5)
@@ -265,7 +278,7 @@ namespace RalvoVex.ISAPI
                 Directory.CreateDirectory(logFolder);
                 try
                 {
-                    FileManager.SetFullControlPermissionsToEveryone(logFolder);
+                    FileManager.SetModifyPermissionsToIisUsers(logFolder);
                 }
                 catch (Exception ex)
                 {
@@ -331,11 +344,13 @@ namespace RalvoVex.ISAPI
             website.FilterUpTimeSec = upTimeSec;
             website.ConfigErrorCode = configErrorCode;
 
-            foreach (var ruleInfo in ruleInfos)
-            {
-                if (RuleNames.ContainsKey(ruleInfo.RuleId))
-                    ruleInfo.RuleName = RuleNames[ruleInfo.RuleId];
-            }
+            // A new server config may change the names meanwhile on another thread.
+            lock (RuleNames)
+                foreach (var ruleInfo in ruleInfos)
+                {
+                    if (RuleNames.ContainsKey(ruleInfo.RuleId))
+                        ruleInfo.RuleName = RuleNames[ruleInfo.RuleId];
+                }
 
             website.RulesInfo = ruleInfos;
 
@@ -370,9 +385,9 @@ namespace RalvoVex.ISAPI
             {
                 if (ex.Status == WebExceptionStatus.ProtocolError)
                 {
-                    var resp = ex.Response as HttpWebResponse;
-                    if (resp?.StatusCode == HttpStatusCode.Unused)
-                        return null;
+                    using (var resp = ex.Response as HttpWebResponse)
+                        if (resp?.StatusCode == HttpStatusCode.Unused)
+                            return null;
                 }
                 return ex.Message;
             }
@@ -392,9 +407,12 @@ namespace RalvoVex.ISAPI
             if (initial)
                 Controller.UninstallAllFilters();
 
+            // Other threads enumerate Websites, so the changes are made to a copy that then
+            // replaces it.
+            var websites = new List<Website>(Websites);
             foreach (var site in iisWebsites)
             {
-                var item = Websites.FirstOrDefault(x => x.Id == site.Id);
+                var item = websites.FirstOrDefault(x => x.Id == site.Id);
                 if (item != null)
                 {
                     if (item.Name != site.Name)
@@ -408,14 +426,15 @@ namespace RalvoVex.ISAPI
                     if (!initial)
                         Log("Website added to configuration: " + site.Name + ".", 19, LogLevel.Info);
 
-                    Websites.Add(new Website(site.Id, site.Name)
+                    websites.Add(new Website(site.Id, site.Name)
                     {
                         IsFilterInstalled = Controller.CheckFilterInstalled(site.Name),
                     });
                 }
             }
 
-            var countRemoved = Websites.RemoveAll(w => !iisWebsites.Any(x => x.Id == w.Id));
+            var countRemoved = websites.RemoveAll(w => !iisWebsites.Any(x => x.Id == w.Id));
+            Websites = websites;
             if (countRemoved > 0)
             {
                 Log($"{countRemoved} websites was removed from IIS.", 20, LogLevel.Info);

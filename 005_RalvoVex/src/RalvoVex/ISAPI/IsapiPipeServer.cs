@@ -1,6 +1,7 @@
 using RalvoVex.Managers;
 using RalvoVex.WebPortalConnect;
 using System;
+using System.IO;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Text;
@@ -13,7 +14,7 @@ namespace RalvoVex.ISAPI
     {
         private const string pipeName = "ZalvoTro-ISAPI-pipe";
         private static bool _isRunning = false;
-        private static readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+        private static CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         private static int NumberOfThreads = -1;
         private static string HeaderName;
         private const string PIPE_GREETING = "ZalvoTro-pipe-hello";
@@ -65,6 +66,9 @@ namespace RalvoVex.ISAPI
         {
             Log($"Stopping {NumberOfThreads} ISAPI threads...", 4, LogLevel.Verbose);
             cancellationTokenSource.Cancel();
+            // The stopped threads keep the cancelled token; a later Start gets a new one.
+            cancellationTokenSource = new CancellationTokenSource();
+            _isRunning = false;
         }
 
         private static async void ServerTask(object taskState)
@@ -72,8 +76,12 @@ namespace RalvoVex.ISAPI
             TaskState state = (TaskState)taskState;
 
             PipeSecurity pipeSecurity = new PipeSecurity();
-            // Allow authenticated users full control of the pipe.
-            pipeSecurity.SetAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            // Allow the IIS worker processes (IIS_IUSRS), where the filters run, to read and write
+            // the pipe.
+            pipeSecurity.SetAccessRule(new PipeAccessRule(new SecurityIdentifier("S-1-5-32-568"), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+
+            // Allow the service's account (LocalSystem) full control, to create the pipe's instances.
+            pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
 
             // Deny network logons any access to the pipe.
             pipeSecurity.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.NetworkSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Deny));
@@ -84,7 +92,7 @@ namespace RalvoVex.ISAPI
                 try
                 {
                     using (NamedPipeServerStream pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NumberOfThreads,
-                        PipeTransmissionMode.Message, PipeOptions.None, 130, 130, pipeSecurity))
+                        PipeTransmissionMode.Message, PipeOptions.Asynchronous, 130, 130, pipeSecurity))
                     {
                         await pipeServer.WaitForConnectionAsync(state.CancellationToken);
                         if (state.CancellationToken.IsCancellationRequested)
@@ -100,7 +108,7 @@ namespace RalvoVex.ISAPI
                         pipeServer.Flush();
 
                         byte[] status = new byte[27];
-                        pipeServer.Read(status, 0, status.Length);
+                        ReadAll(pipeServer, status);
 
                         var siteId = BitConverter.ToUInt32(status, 0);
                         var requestsPerSecond = BitConverter.ToUInt32(status, 4);
@@ -111,7 +119,7 @@ namespace RalvoVex.ISAPI
                         var configError = status[26];
 
                         var ruleInfo = new byte[7 * numIpRules];
-                        pipeServer.Read(ruleInfo, 0, ruleInfo.Length);
+                        ReadAll(pipeServer, ruleInfo);
 
                         var rulesInfo = new RuleInfo[numIpRules];
 
@@ -130,7 +138,7 @@ namespace RalvoVex.ISAPI
 
                         var badIpsBuffer = new byte[5 * numStandartRules];
                         if (badIpsBuffer.Length > 0)
-                            pipeServer.Read(badIpsBuffer, 0, badIpsBuffer.Length);
+                            ReadAll(pipeServer, badIpsBuffer);
 
                         Website website = IsapiManager.OnIsapiMessage(siteId, requestsPerSecond, filterInitialized, rulesInfo, badIpsBuffer, configError);
 
@@ -187,6 +195,21 @@ namespace RalvoVex.ISAPI
                 }
             }
             Log($"ISAPI thread #{state.Id} finished.", 10, LogLevel.Verbose);
+        }
+
+        /// <summary>
+        /// Fills the buffer, over several reads where the filter's data comes in pieces.
+        /// </summary>
+        private static void ReadAll(NamedPipeServerStream pipeServer, byte[] buffer)
+        {
+            var read = 0;
+            while (read < buffer.Length)
+            {
+                var count = pipeServer.Read(buffer, read, buffer.Length - read);
+                if (count == 0)
+                    throw new EndOfStreamException("The ISAPI filter disconnected.");
+                read += count;
+            }
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
@@ -58,7 +59,7 @@ namespace RalvoVex.Managers
 				return;
 
 			int count = 0;
-			foreach (string name in Directory.GetFiles(WorkFolder, "ipbl*.bin"))
+			foreach (string name in new[] { "ipbl*.bin", "ipbf*.bin", "ipbr*.bin" }.SelectMany(x => Directory.GetFiles(WorkFolder, x)))
 			{
 				try
 				{
@@ -178,10 +179,13 @@ namespace RalvoVex.Managers
 			}
 		}
 
-		public static void SetFullControlPermissionsToEveryone(string path)
+		/// <summary>
+		/// Lets the IIS worker processes (IIS_IUSRS), where the ISAPI filters run, write in the folder.
+		/// </summary>
+		public static void SetModifyPermissionsToIisUsers(string path)
 		{
-			var sid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-			var rule = new FileSystemAccessRule(sid, FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
+			var sid = new SecurityIdentifier("S-1-5-32-568");
+			var rule = new FileSystemAccessRule(sid, FileSystemRights.Modify, InheritanceFlags.None, PropagationFlags.NoPropagateInherit, AccessControlType.Allow);
 
 			var info = new DirectoryInfo(path);
 			var security = info.GetAccessControl(AccessControlSections.Access);
@@ -189,13 +193,13 @@ namespace RalvoVex.Managers
 			bool modified;
 			security.ModifyAccessRule(AccessControlModification.Set, rule, out modified);
 			if (!modified)
-				throw new InvalidOperationException("Failed to give full-control permission to all users for path " + path);
+				throw new InvalidOperationException("Failed to give modify permission to IIS users for path " + path);
 
-			var inheritRule = new FileSystemAccessRule(sid, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
+			var inheritRule = new FileSystemAccessRule(sid, FileSystemRights.Modify, InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.InheritOnly, AccessControlType.Allow);
 			bool inheritModified;
 			security.ModifyAccessRule(AccessControlModification.Add, inheritRule, out inheritModified);
 			if (!inheritModified)
-				throw new InvalidOperationException("Failed to give full-control permission inheritance to all users for " + path);
+				throw new InvalidOperationException("Failed to give modify permission inheritance to IIS users for " + path);
 
 			info.SetAccessControl(security);
 		}

@@ -371,7 +371,8 @@ namespace RalvoVex.Managers
                 int multiplier = 1_000_000;
                 int sum = 0;
 
-                foreach (var number in version.Split('.'))
+                // A suffix such as "-beta" or "+build" ends the numeric parts.
+                foreach (var number in new string(version.TakeWhile(c => char.IsDigit(c) || c == '.').ToArray()).Split('.'))
                 {
                     if (!int.TryParse(number, out int intNumber))
                         return 0;

@@ -277,8 +277,11 @@ namespace RalvoVex.WebPortalConnect
                     }
                 } else {
                     Log($"Start new download of {key}", 4, LogLevel.Info);
-                    if (!Downloads.TryAdd(key, oper))
+                    // Another call added the same download meanwhile, and that one runs it.
+                    if (!Downloads.TryAdd(key, oper)) {
                         LogError($"Can't add {key} to Download collection.", 5);
+                        return;
+                    }
                 }
 
                 await oper.Start();
