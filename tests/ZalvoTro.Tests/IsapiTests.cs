@@ -18,8 +18,7 @@ namespace ZalvoTro.Tests
     /// <summary>
     /// One running service for the IIS and driver tests: Isapi and Driver modes, the driver device,
     /// an http site Shop (id 1) and an ftp-only site Files (id 2), each with an old filter,
-    /// registered and paid. Its state is
-    /// kept once all filters are in place; Stop() stops it once.
+    /// registered and paid. Its state is kept once all filters are in place; Stop() stops it once.
     /// </summary>
     public sealed class FilteredService : IDisposable
     {

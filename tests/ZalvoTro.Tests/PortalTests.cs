@@ -72,7 +72,8 @@ namespace ZalvoTro.Tests
                     + "</value><value name=\"ServerHost\" type=\"string\">127.0.0.1:" + portal.Port + "</value>");
                 install.RegisterService();
                 // Data files of the refused key, which are all deleted.
-                var files = new[] { "ipbl1.bin", "ipbf3.bin", "ipbr4.bin" }.Select(x => Path.Combine(Directory.CreateDirectory(Path.Combine(install.Dir, "ZalvoTro")).FullName, x)).ToArray();
+                var data = Directory.CreateDirectory(Path.Combine(install.Dir, "ZalvoTro")).FullName;
+                var files = new[] { "ipbl1.bin", "ipbf3.bin", "ipbr4.bin" }.Select(x => Path.Combine(data, x)).ToArray();
                 foreach (var file in files)
                     File.WriteAllText(file, "old");
                 install.Cli("/start");
