@@ -319,13 +319,13 @@ namespace ZalvoTro.CommandLineTool
             }
             else if (cmd == "/rn" && args.Length >= 2)
             {
-                string name2 = "";
+                string newName = "";
                 // Same joining as for /r, but from the first argument, since rename takes no key.
-                for (int j = 1; j < args.Length; j++)
+                for (int i = 1; i < args.Length; i++)
                 {
-                    name2 = name2 + " " + args[j];
+                    newName = newName + " " + args[i];
                 }
-                await RenameServer(name2.Trim());
+                await RenameServer(newName.Trim());
             }
             else
             {

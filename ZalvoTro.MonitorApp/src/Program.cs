@@ -31,9 +31,9 @@ namespace ZalvoTro.MonitorApp
                             // The Global\ prefix makes this mutex machine-wide, so a copy in
                             // another user's session blocks this one even though the Local\ check
                             // passed.
-                            using (Mutex myMutex1 = new Mutex(false, @"Global\" + APP_GUID))
+                            using (Mutex myGlobalMutex = new Mutex(false, @"Global\" + APP_GUID))
                             {
-                                if (myMutex1.WaitOne(0, false))
+                                if (myGlobalMutex.WaitOne(0, false))
                                 {
                                     Application.EnableVisualStyles();
                                     Application.SetCompatibleTextRenderingDefault(false);

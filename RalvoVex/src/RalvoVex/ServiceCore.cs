@@ -73,14 +73,14 @@ namespace RalvoVex
         private void StartFiltering()
         {
             if (!_isFilteringStopped) { return; }
-            EventLogManager.Write(LogMessageSource.Misc, "Filtering started (Web Portal connection restored).", EventIds.StartFilteringNew, LogLevel.Info);
+            EventLogManager.Write(LogMessageSource.Misc, "Filtering started (Web Portal connection restored).", EventIds.StartFiltering, LogLevel.Info);
             IsapiManager.Enabled = true; FirewallManager.Enabled = true;
             _isFilteringStopped = false;
         }
 
         private void StartDisconnectTimer()
         {
-            EventLogManager.WriteError(LogMessageSource.Misc, "Web Portal connection lost. Disconnect timer started. Filtering will stop in 5 min.", EventIds.ConnectionRestore);
+            EventLogManager.WriteError(LogMessageSource.Misc, "Web Portal connection lost. Disconnect timer started. Filtering will stop in 5 min.", EventIds.StartDisconnectTimer);
             DisconnectCountdown = 5 * 60; // sec left            
             RalvoVex.DisconnectTimer.Start();
         }
@@ -210,14 +210,14 @@ namespace RalvoVex
         {
             if (!File.Exists(BeakonFilename)) return 0;
             try { return BitConverter.ToInt32(File.ReadAllBytes(BeakonFilename), 0); }
-            catch (Exception ex) {  EventLogManager.WriteError(LogMessageSource.Misc, "Failed to read BK.", EventIds.ReadBK, ex); }
+            catch (Exception ex) {  EventLogManager.WriteError(LogMessageSource.Misc, "Failed to read BK.", EventIds.ReadBeakon, ex); }
             return 0;
         }
 
         public void SetBeakon(int value)
         {
             try { File.WriteAllBytes(BeakonFilename, BitConverter.GetBytes(value)); }
-            catch (Exception ex) { EventLogManager.WriteError(LogMessageSource.Misc, "Failed to set BK.", EventIds.SetBK, ex); }
+            catch (Exception ex) { EventLogManager.WriteError(LogMessageSource.Misc, "Failed to set BK.", EventIds.SetBeakon, ex); }
         }
 
         ClientAppConnect.NamedPipeServer clientAppConnection;
@@ -234,7 +234,7 @@ namespace RalvoVex
 
                 BaManager.Start();
                 UpdatesManager.Start();
-                EventLogManager.Write(LogMessageSource.Misc, $"RalvoVex started. Support mode: {RegistryManager.SupportMode}.", EventIds.ServiceStart2, LogLevel.Info);
+                EventLogManager.Write(LogMessageSource.Misc, $"RalvoVex started. Support mode: {RegistryManager.SupportMode}.", EventIds.ServiceStarted, LogLevel.Info);
             }
             catch (Exception ex)
             {
@@ -255,9 +255,9 @@ namespace RalvoVex
                 clientAppConnection?.Stop(); // close named pipe for client app
                 IsapiManager.Stop();
                 UpdatesManager.Stop();
-                EventLogManager.Write(LogMessageSource.Misc, "RalvoVex stopped", EventIds.ServiceStop2, LogLevel.Warning);
+                EventLogManager.Write(LogMessageSource.Misc, "RalvoVex stopped", EventIds.ServiceStopped, LogLevel.Warning);
             }
-            catch (Exception ex) { EventLogManager.WriteError(LogMessageSource.Misc, "Problem during RalvoVex STOP.", EventIds.ServiceStop3, ex); }
+            catch (Exception ex) { EventLogManager.WriteError(LogMessageSource.Misc, "Problem during RalvoVex STOP.", EventIds.ServiceStopFailed, ex); }
             if (abortFlag) Environment.Exit(1);
         }
 
@@ -275,7 +275,7 @@ namespace RalvoVex
             {
                 var sc = new ServiceController(this.ServiceName);
                 try { sc.Stop(); }
-                catch (Exception ex) { EventLogManager.WriteError(LogMessageSource.Misc, "Failed to stop the service (self-stop).", EventIds.ServiceStopSelf2, ex); }
+                catch (Exception ex) { EventLogManager.WriteError(LogMessageSource.Misc, "Failed to stop the service (self-stop).", EventIds.ServiceStopSelfFailed, ex); }
             }).Start();
         }
 

@@ -7,19 +7,19 @@ namespace RalvoVex.Managers
     internal static class EventIds
     {
         public const int ServiceStart = 1;
-        public const int ServiceStart2 = 2;
+        public const int ServiceStarted = 2;
         public const int ServiceStop = 3;
-        public const int ServiceStop2 = 4;
-        public const int ServiceStop3 = 5;
+        public const int ServiceStopped = 4;
+        public const int ServiceStopFailed = 5;
         public const int ServiceShutdown = 6;
         public const int ServiceStopSelf = 7;
-        public const int ServiceStopSelf2 = 8;
+        public const int ServiceStopSelfFailed = 8;
         public const int StopFiltering = 9;
-        public const int StartFilteringNew = 10;
-        public const int ConnectionRestore = 11;
+        public const int StartFiltering = 10;
+        public const int StartDisconnectTimer = 11;
         public const int StopDisconnectTimer = 12;
-        public const int ReadBK = 13;
-        public const int SetBK = 14;
+        public const int ReadBeakon = 13;
+        public const int SetBeakon = 14;
     }
 
     internal static class MessageId
@@ -30,8 +30,8 @@ namespace RalvoVex.Managers
         public const int UsageDataFilesDeleted = 23;
         public const int UsageStaticResponseFileMissing = 24;
         public const int UsageStaticResponseBadFile = 25;
-        public const int UsageStaticResponseBadFile2 = 26;
-        public const int UsageStaticResponseBadFile3 = 27;
+        public const int UsageStaticResponseWrongId = 26;
+        public const int UsageStaticResponseFailedUnzip = 27;
         public const int UsageFailedReadFile = 28;
         public const int UsageFailedCreateDirectory = 29;
         public const int UsageFailedSaveFile = 30;

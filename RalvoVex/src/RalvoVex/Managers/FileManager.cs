@@ -116,7 +116,7 @@ namespace RalvoVex.Managers
 				reader.ReadInt64();
 				if (id != staticResponseId)
 				{
-					EventLogManager.WriteError(LogMessageSource.Misc, $"Static Response ID {staticResponseId}. Incorrect file header (2).", MessageId.UsageStaticResponseBadFile2, null);
+					EventLogManager.WriteError(LogMessageSource.Misc, $"Static Response ID {staticResponseId}. Incorrect file header (2).", MessageId.UsageStaticResponseWrongId, null);
 					return null;
 				}
 
@@ -134,7 +134,7 @@ namespace RalvoVex.Managers
 			}
 			catch (Exception e)
 			{
-				EventLogManager.WriteError(LogMessageSource.Misc, $"Static Response ID {staticResponseId}. Failed to unzip.", MessageId.UsageStaticResponseBadFile3, e);
+				EventLogManager.WriteError(LogMessageSource.Misc, $"Static Response ID {staticResponseId}. Failed to unzip.", MessageId.UsageStaticResponseFailedUnzip, e);
 				return null;
 			}
 		}
