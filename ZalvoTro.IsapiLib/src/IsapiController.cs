@@ -94,10 +94,8 @@ namespace ZalvoTro.IsapiLib
         {
             // Throws if the site is missing; the pool is taken from the site's first application.
             var website = serverManager.Sites.First(s => s.Name == siteName);
-            var app = website.Applications[0];
-            var poolName = app.ApplicationPoolName;
-            var pool = serverManager.ApplicationPools.First(p => p.Name == poolName);
-            return pool;
+            var poolName = website.Applications[0].ApplicationPoolName;
+            return serverManager.ApplicationPools.First(p => p.Name == poolName);
         }
 
         /// <summary>
@@ -188,7 +186,7 @@ namespace ZalvoTro.IsapiLib
                 {
                     // The pool is recycled after the commit so worker processes drop the unloaded
                     // filter.
-                    ApplicationPool(serverManager, websiteName).Recycle();
+                    GetApplicationPool(serverManager, websiteName).Recycle();
                 }
                 catch // Recycling is not critical and may fail.
                 {
@@ -220,22 +218,13 @@ namespace ZalvoTro.IsapiLib
                     CommitChanges(serverManager);
                     try
                     {
-                        ApplicationPool(serverManager, site.Name).Recycle();
+                        GetApplicationPool(serverManager, site.Name).Recycle();
                     }
                     catch // Recycling is not critical and may fail.
                     {
                     }
                 }
             }
-        }
-
-        private static ApplicationPool ApplicationPool(ServerManager serverManager, string siteName)
-        {
-            var website = serverManager.Sites.First(s => s.Name == siteName);
-            var app = website.Applications[0];
-            var poolName = app.ApplicationPoolName;
-            var pool = serverManager.ApplicationPools.First(p => p.Name == poolName);
-            return pool;
         }
     }
 }

@@ -303,8 +303,8 @@ namespace ZalvoTro.MonitorApp
 			DownloadingLabel.Visible = manager.IsDataDownloading;
 			DownloadingProgressBar.Visible = manager.IsDataDownloading;
 			Text = string.IsNullOrEmpty(manager.ServerName)
-				? $@"RenveLor"
-				: $@"RenveLor ({manager.ServerName})";
+				? "RenveLor"
+				: $"RenveLor ({manager.ServerName})";
 
 			if (manager.Status != ClientStatus.Success)
 			{
@@ -630,7 +630,7 @@ namespace ZalvoTro.MonitorApp
 			// SwitchAppTimer has no Interval set, so it ticks at the WinForms default of 100 ms.
 			// WaitOne(0) fails only while another owner holds this named mutex, and that is taken
 			// as a request to bring the monitor up.
-			using (var mtx = new Mutex(false, "Local\\E873C073-5431-4A2E-A592-1859232DECB6"))
+			using (var mtx = new Mutex(false, @"Local\" + Program.SWITCH_APP_GUID))
 			{
 				if (!mtx.WaitOne(0))
 				{
@@ -644,7 +644,7 @@ namespace ZalvoTro.MonitorApp
 
 			// Another holder of this global mutex makes the monitor quit. needExit is set first so
 			// that OnClosing lets the close go through instead of hiding.
-			using (var mtx = new Mutex(false, "Global\\A7EE2128-E61F-4564-8C37-00C5265330AB"))
+			using (var mtx = new Mutex(false, @"Global\" + Program.EXIT_GUID))
 			{
 				if (!mtx.WaitOne(0))
 				{
