@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using ZalvoTro.Lib;
@@ -11,7 +10,6 @@ namespace ZalvoTro.CommandLineTool
 {
     class Program
     {
-        [StructLayout(LayoutKind.Auto)]
         private struct Options
         {
             public string serverHost;

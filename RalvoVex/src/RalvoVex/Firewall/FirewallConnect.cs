@@ -201,7 +201,7 @@ namespace RalvoVex.Firewall
             // and the service start is still attempted.
             if (!File.Exists(driverFile))
             {
-                Log($"Driver file not found.", 17, LogLevel.Warning);
+                Log("Driver file not found.", 17, LogLevel.Warning);
 
                 string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                 string setupFile = Path.Combine(pf, "ZalvoTro", "ZalvoTroDriver.sys");
@@ -213,11 +213,11 @@ namespace RalvoVex.Firewall
                     // copy driver from setup file
                     File.Copy(setupFile, driverFile);
 
-                    Log($"Driver file copied.", 19, LogLevel.Info);
+                    Log("Driver file copied.", 19, LogLevel.Info);
                 }
                 catch (Exception ex)
                 {
-                    LogError($"Failed to copy driver file.", 20, ex);
+                    LogError("Failed to copy driver file.", 20, ex);
                 }
             }
 

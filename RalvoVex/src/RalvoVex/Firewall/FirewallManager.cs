@@ -135,7 +135,7 @@ namespace RalvoVex.Firewall
                     writer.Write((byte)2); // Version 1 byte
                     // Placeholder; it is overwritten after the body is built, because the checksum
                     // covers only bytes from offset 8 on.
-                    writer.Write((int)0); // CRC 4 bytes
+                    writer.Write(0); // CRC 4 bytes
 
                     writer.Write(message.ConfigVer);
 

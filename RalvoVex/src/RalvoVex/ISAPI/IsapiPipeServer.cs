@@ -57,7 +57,7 @@ namespace RalvoVex.ISAPI
 
             for (int i = 0; i < numberOfThreads; i++)
             {
-                Thread thread = new Thread(new ParameterizedThreadStart(ServerTask));
+                Thread thread = new Thread(ServerTask);
                 thread.Start(new TaskState(i, cancellationToken));
             }
         }
@@ -88,7 +88,7 @@ namespace RalvoVex.ISAPI
 
             while (!state.CancellationToken.IsCancellationRequested)
             {
-                object ex = null;
+                Exception ex = null;
                 try
                 {
                     using (NamedPipeServerStream pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NumberOfThreads,
@@ -165,7 +165,6 @@ namespace RalvoVex.ISAPI
                         }
                         pipeServer.Flush();
                     }
-                    ex = null;
                 }
                 catch (ThreadAbortException)
                 {
@@ -181,9 +180,9 @@ namespace RalvoVex.ISAPI
                     ex = e;
                 }
 
-                if (ex is Exception exception)
+                if (ex != null)
                 {
-                    LogError($"ISAPI Pipe error in thread #{state.Id}. " + exception.Message, 8);
+                    LogError($"ISAPI Pipe error in thread #{state.Id}. " + ex.Message, 8);
                     try
                     {
                         await Task.Delay(2000, state.CancellationToken);

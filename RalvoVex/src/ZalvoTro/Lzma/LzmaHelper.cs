@@ -56,13 +56,13 @@ namespace ZalvoTro.Lzma
 
             object[] properties =
 			{
-				(Int32)(dictionary),
-				(Int32)(posStateBits),
-				(Int32)(litContextBits),
-				(Int32)(litPosBits),
-				(Int32)(algorithm),
-				(Int32)(numFastBytes),
-				(String)mf,
+				dictionary,
+				posStateBits,
+				litContextBits,
+				litPosBits,
+				algorithm,
+				numFastBytes,
+				mf,
 				eos
 			};
 
@@ -83,7 +83,7 @@ namespace ZalvoTro.Lzma
         {
             byte[] properties = new byte[5];
             if (inStream.Read(properties, 0, 5) != 5)
-                throw (new Exception("input .lzma is too short"));
+                throw new Exception("input .lzma is too short");
 
             SevenZip.Compression.LZMA.Decoder decoder = new SevenZip.Compression.LZMA.Decoder();
             decoder.SetDecoderProperties(properties);
@@ -93,7 +93,7 @@ namespace ZalvoTro.Lzma
             {
                 int v = inStream.ReadByte();
                 if (v < 0)
-                    throw (new Exception("Can't Read 1"));
+                    throw new Exception("Can't Read 1");
                 outSize |= ((long)(byte)v) << (8 * i);
             }
             long compressedSize = inStream.Length - inStream.Position;
