@@ -196,35 +196,10 @@ namespace ZalvoTro.IsapiLib
 
         public void UninstallAllFilters()
         {
+            // A ServerManager is read-only once it has committed, so each site is cleaned by
+            // UninstallFilter with its own; changes are committed once per site that changed.
             foreach (var site in new ServerManager().Sites)
-            {
-                // A ServerManager is read-only once it has committed, so each site gets its own.
-                var serverManager = new ServerManager();
-                var config = serverManager.GetApplicationHostConfiguration();
-                var section = config.GetSection("system.webServer/isapiFilters", site.Name);
-                var collection = section.GetCollection();
-                var dirty = false; // true if something has changed.
-                foreach (var row in collection.ToArray())
-                {
-                    if (row["name"].ToString().StartsWith("ZalvoTro_"))
-                    {
-                        collection.Remove(row);
-                        dirty = true;
-                    }
-                }
-                if (dirty)
-                {
-                    // Changes are committed once per site that changed.
-                    CommitChanges(serverManager);
-                    try
-                    {
-                        GetApplicationPool(serverManager, site.Name).Recycle();
-                    }
-                    catch // Recycling is not critical and may fail.
-                    {
-                    }
-                }
-            }
+                UninstallFilter(site.Name);
         }
     }
 }
